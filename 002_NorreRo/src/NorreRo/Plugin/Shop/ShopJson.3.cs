@@ -1,0 +1,19 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace NorreRo.Plugin.Shop;
+
+/// <summary>
+/// Source-generated JSON metadata so the plugin's records can be serialized
+/// without runtime reflection.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(Address))]
+[JsonSerializable(typeof(Product))]
+[JsonSerializable(typeof(Brand))]
+[JsonSerializable(typeof(Category))]
+[JsonSerializable(typeof(Coupon))]
+[JsonSerializable(typeof(Variant))]
+[JsonSerializable(typeof(ShopAttribute))]
+[JsonSerializable(typeof(ShippingRate))]
+internal sealed partial class ShopJson : JsonSerializerContext;

@@ -1,0 +1,47 @@
+namespace shop.Controls
+{
+	using System;
+	using System.Web; 
+	using System.Web.UI.WebControls; 
+	using System.Web.UI.HtmlControls;
+
+	/// <summary>
+	///		hotProduct 的摘要说明。
+	/// </summary>
+	public abstract class hotProduct : System.Web.UI.UserControl
+	{
+		protected System.Web.UI.WebControls.DataList DataList1;
+
+		private void Page_Load(object sender, System.EventArgs e)
+		{
+			// 在此处放置用户代码以初始化页面
+			if(!IsPostBack)
+			{
+				string mysql="Select top 6 ProductId,PName,PPicture,PPrice,PMemberPrice,PClick from Product where PStock>0 order by PClick desc,PName";
+				SqlDbCls sqlDbCls=new SqlDbCls(mysql);
+				DataList1.DataSource=sqlDbCls.SelectSql();
+				DataList1.DataBind();
+			}
+		}
+
+		#region Web 窗体设计器生成的代码
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: 该调用是 ASP.NET Web 窗体设计器所必需的。
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		///		设计器支持所需的方法 - 不要使用代码编辑器修改
+		///		此方法的内容。
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new System.EventHandler(this.Page_Load);
+		}
+		#endregion
+	}
+}

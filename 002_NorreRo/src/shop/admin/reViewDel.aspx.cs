@@ -1,0 +1,62 @@
+using System;
+using System.Data.SqlClient;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace shop.admin
+{
+	/// <summary>
+	/// reViewDel 的摘要说明。
+	/// </summary>
+	public class reViewDel : System.Web.UI.Page
+	{
+		protected System.Web.UI.WebControls.Label Label1;
+
+		private void Page_Load(object sender, System.EventArgs e)
+		{
+			try
+			{
+				if (Session["admin"].ToString()!="hjkl258") //"hjkl258"为成功登陆标志
+					Response.Redirect("login.aspx",true);
+			}
+			catch (Exception ex)
+			{
+				Response.Redirect("login.aspx?"+ex.Message.ToString(),true);
+			}
+			try
+			{
+				string mySql="delete from review where ReViewId="+int.Parse(Request["ReViewId"].ToString());
+				SqlDbCls myProduct=new SqlDbCls(mySql);
+				myProduct.ExecuteSql();
+				Label1.Text="评论删除成功！";
+			}
+			catch(Exception e1)
+			{
+				Label1.Text=e1.Message.ToString();
+			}
+		}
+
+		#region Web 窗体设计器生成的代码
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: 该调用是 ASP.NET Web 窗体设计器所必需的。
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// 设计器支持所需的方法 - 不要使用代码编辑器修改
+		/// 此方法的内容。
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new System.EventHandler(this.Page_Load);
+		}
+		#endregion
+	}
+}
