@@ -3,52 +3,38 @@ namespace NorreRo.Plugin.Shop;
 // ---------------------------------------------------------------------------
 // Brand
 // ---------------------------------------------------------------------------
-public sealed record Brand(
-    long Id, string Slug, string Name, string? PhotoPath,
-    string? Summary, string? DescriptionHtml, int Sort);
+public sealed record Brand
+{
+    public long Id { get; init; }
+    public string Slug { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string Logo { get; init; } = "";
+    public string Image { get; init; } = "";
+    public string Summary { get; init; } = "";
+    public string DetailsHtml { get; init; } = "";
+    public string Website { get; init; } = "";
+    public string SeoTitle { get; init; } = "";
+    public string SeoDescription { get; init; } = "";
+    public bool Featured { get; init; }
+    public string Badge { get; init; } = "";
+    public bool Active { get; init; } = true;
+    public int Sort { get; init; }
+    public DateTime UpdatedUtc { get; init; } = DateTime.UtcNow;
+}
 
 // ---------------------------------------------------------------------------
 // Category
 // ---------------------------------------------------------------------------
-public sealed record Category(
-    long Id, string Slug, string Name, string? PhotoPath,
-    string? Summary, string? DescriptionHtml, int Sort);
+public sealed record Category
+{
+    public long Id { get; init; }
+    public string Slug { get; init; } = "";
+    public string Name { get; init; } = "";
+    public int Sort { get; init; }
+    public long ParentId { get; init; }
+    public string Image { get; init; } = "";
+    public string Description { get; init; } = "";
+    public string Tags { get; init; } = "";
+    public string Rule { get; init; } = "";
+}
 
-// ---------------------------------------------------------------------------
-// Coupon
-// ---------------------------------------------------------------------------
-public sealed record Coupon(
-    long Id,
-    string Code,
-    int DiscountKind,
-    long DiscountValue,
-    System.DateTime ValidFromUtc,
-    System.DateTime ValidToUtc,
-    int UsageLimit,
-    int UsedCount,
-    long MinOrderCents,
-    bool Active,
-    int Sort);
-
-// ---------------------------------------------------------------------------
-// Variant
-// ---------------------------------------------------------------------------
-public sealed record Variant(
-    long Id,
-    long ProductId,
-    string Sku,
-    string? OptionsJson,
-    long PriceCents,
-    long CompareCents,
-    int TaxBp,
-    bool TrackStock,
-    long Stock,
-    int WeightGrams,
-    string? PhotoPath,
-    int Sort);
-
-// ---------------------------------------------------------------------------
-// Attribute (reusable shop attribute)
-// ---------------------------------------------------------------------------
-public sealed record ShopAttribute(
-    long Id, string Slug, string Name, string ValueType, string? UnitLabel, int Sort);

@@ -23,7 +23,7 @@ internal sealed record OrderItem
     /// <summary>
     /// Defaults to the physical catalog kind when no kind is set.
     /// </summary>
-    public string Kind { get; init; } = CatalogKinds.Physical;
+    public string Kind { get; init; } = ProductKind.Physical;
     public int Qty { get; init; }
     public long UnitCents { get; init; }
     public int TaxBp { get; init; }
