@@ -59,9 +59,9 @@ internal sealed partial record CatalogState(string Cat, string Tag,
     }
 
     /// <summary>Catalog URL with the given changes.</summary>
-    public string Url(string? tag = null, string? q = null, string? sort = null,
+    public string Url(string? tags = null, string? q = null, string? sort = null,
         IEnumerable<KeyValuePair<string, string>>? extra = null)
-        => ShopUrls.Catalog(Cat, tag ?? Tag, q ?? Q, sort ?? Sort, 1, extra ?? Extra());
+        => ShopUrls.Catalog(Cat, tags ?? Tag, q ?? Q, sort ?? Sort, 1, extra ?? Extra());
 
     /// <summary>Extra pairs of this state + the given brand instead of the currently selected ones.</summary>
     public List<KeyValuePair<string, string>> WithBrands(IReadOnlyCollection<string> brands)

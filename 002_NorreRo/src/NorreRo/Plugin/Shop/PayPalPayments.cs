@@ -471,7 +471,7 @@ internal static class PayPalPayments
     {
         if (refundId.Length == 0 ||
             !await store.TryRecordWebhookAsync("refund:" + refundId, "paypal", ct)) return;
-        await ShopOrders.ApplyRefundAsync(ctx, order.Id, cents, actor, text, restock, ct, fromPayment: true);
+        await ShopOrders.ApplyRefundAsync(ctx, order.Id, cents, actor, text, restock, ct, isIncrease: true);
     }
 
     // Money back through PayPal.

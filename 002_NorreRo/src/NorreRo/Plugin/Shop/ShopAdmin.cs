@@ -199,7 +199,7 @@ internal static class ShopAdmin
                 ],
                     topProducts.Select(p => Ui.Row(
                         Ui.Link(p.Title, $"{Section}/products/{p.Id}", false),
-                        Intl(topSold.First(t => t.ProductId == p.Id).Sold))),
+                        Intl(topSold.First(t => t.ProductId == p.Id).Units))),
                     null, 0, "")));
         }
 

@@ -913,6 +913,31 @@ internal static partial class ShopAdminCatalog
     }
 
     /// <summary>
+    /// Writes the posted rows in their order: a row matched to a stored line updates
+    /// that line (its id, stock history and sales stay), an unmatched row becomes a
+    /// new line, and a stored line no row took is switched off rather than deleted.
+    /// </summary>
+    private static async Task SaveVariantsAsync(ShopStore store, long productId, IReadOnlyList<VariantRow> rows,
+        CancellationToken ct)
+    {
+        IReadOnlyList<Variant> existing = await store.VariantsAsync(productId, false, ct);
+        List<(VariantRow Wanted, Variant? Stored)> matched = MatchVariants(existing, rows);
+        for (int i = 0; i < matched.Count; i++)
+        {
+            (VariantRow w, Variant? stored) = matched[i];
+            // A blank stock field means the line is not counted; the last count is kept.
+            await store.SaveVariantAsync((stored ?? new Variant { ProductId = productId }) with
+            {
+                Name = w.Name, Sku = w.Sku, PriceDeltaCents = w.DeltaCents, Image = w.Image,
+                TrackStock = w.Stock is not null, Stock = w.Stock ?? stored?.Stock ?? 0,
+                Active = true, Sort = i,
+            }, ct);
+        }
+        foreach (Variant gone in existing.Where(v => v.Active && matched.All(m => m.Stored?.Id != v.Id)))
+            await store.SaveVariantAsync(gone with { Active = false }, ct);
+    }
+
+    /// <summary>
     /// The SKU errors of a save: a SKU a line of this product already has never
     /// trips the check, two posted lines with one SKU do, and so does a SKU that
     /// the store says is taken elsewhere.

@@ -143,7 +143,7 @@ internal static class ShopAiOps
         data["seoDescription"] = p.SeoDescription;
         // Each variant reports its own active flag. As in Short, its stock is null when that
         // variant doesn't count stock.
-        var variants = await store.VariantsAsync(p.Id, active: false, ct);
+        var variants = await store.VariantsAsync(p.Id, activeOnly: false, ct);
         data["variants"] = new JsonArray([.. variants.Select(v => (JsonNode)new JsonObject
         {
             ["name"] = v.Name,
@@ -253,7 +253,7 @@ internal static class ShopAiOps
         if (Str(o, "sku") is { } sku)
         {
             sku = sku.Trim();
-            if (sku.Length > 0 && sku != p.Sku && await store.SkuTakenAsync(sku, excludeProduct: p.Id, ct: ct))
+            if (sku.Length > 0 && sku != p.Sku && await store.SkuTakenAsync(sku, exceptProductId: p.Id, ct: ct))
                 return Answer("failed", $"Die Artikelnummer „{sku}“ hat schon ein anderer Artikel.");
             n = n with { Sku = sku };
         }

@@ -367,7 +367,7 @@ internal static class ShopApi
         {
             var wanted = Str(o, "brand");
             if (wanted.Length == 0) p = p with { Brand = "" };
-            else if (await store.ResolveBrandAsync(wanted, createIfMissing: false, ct) is { } existingBrand)
+            else if (await store.ResolveBrandAsync(wanted, create: false, ct) is { } existingBrand)
                 p = p with { Brand = existingBrand.Slug };
             else if (PluginText.Slugify(wanted).Length > 0) newBrandName = wanted;
             else return Fail(400, $"„{wanted}“ ist kein brauchbarer Markenname.");
@@ -489,7 +489,7 @@ internal static class ShopApi
         {
             // If creation still yields nothing, the request fails; nothing has been saved at this
             // point.
-            if (await store.ResolveBrandAsync(newBrandName, createIfMissing: true, ct) is not { } made)
+            if (await store.ResolveBrandAsync(newBrandName, create: true, ct) is not { } made)
                 return Fail(400, $"„{newBrandName}“ ist kein brauchbarer Markenname.");
             p = p with { Brand = made.Slug };
         }

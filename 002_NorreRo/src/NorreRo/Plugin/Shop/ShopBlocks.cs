@@ -108,7 +108,7 @@ internal static class ShopBlocks
             var (_, tags) = await new ShopStore(ctx.Data).FacetsAsync(ct);
             // The tag key is both the stored value and the start of the label, followed by its
             // product count, e.g. tag "wool" used 12 times shows as "wool (12)".
-            return tags.Select(t => new FieldOption(t.Key, $"{t.Key} ({t.Count})")).ToList();
+            return tags.Select(t => new FieldOption(t.Tag, $"{t.Tag} ({t.Count})")).ToList();
         });
         b.OptionsSource("products", async (ctx, ct) =>
         {

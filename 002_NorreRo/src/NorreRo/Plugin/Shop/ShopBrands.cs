@@ -396,7 +396,7 @@ internal static class ShopBrands
         // open inactive brands, which BrandViewAsync then marks with a notice and noindex.
         if (b is null || !b.Active && !ctx.User.IsAdmin)
             return await ShopHtml.PageAsync(ctx, cfg, ctx.T("shop.notFound"),
-                $"<h1>{ShopHtml.E(ctx.T("shop.notFound"))}</h1><p><a href=\"/shop/brands\">{ShopHtml.E(ctx.T("shop.brands.back"))}</a></p>", status: 404, noindex: true);
+                $"<h1>{ShopHtml.E(ctx.T("shop.notFound"))}</h1><p><a href=\"/shop/brands\">{ShopHtml.E(ctx.T("shop.brands.back"))}</a></p>", status: 404, noIndex: true);
         // The brand page is rendered through the same host as the overview, using the "brand" page
         // key.
         return await ShopPageHost.RunAsync(ctx, "brand", await BrandViewAsync(ctx, store, b, ct), ct);
@@ -421,7 +421,7 @@ internal static class ShopBrands
         // never matches because total is 0, and it renders an empty listing instead.
         if (items.Count == 0 && total > 0 && page > 1)
             return PageView.Done(await ShopHtml.PageAsync(ctx, cfg, ctx.T("shop.notFound"),
-                $"<h1>{ShopHtml.E(ctx.T("shop.notFound"))}</h1><p><a href=\"{ShopHtml.E(ShopUrls.Brand(x.Slug))}\">{ShopHtml.E(x.Name)}</a></p>", status: 404, noindex: true));
+                $"<h1>{ShopHtml.E(ctx.T("shop.notFound"))}</h1><p><a href=\"{ShopHtml.E(ShopUrls.Brand(x.Slug))}\">{ShopHtml.E(x.Name)}</a></p>", status: 404, noIndex: true));
         // Variants are loaded in one call for all products on the page. Only active variants are
         // kept, grouped into a lookup by product id.
         var varsBy = (await store.VariantsOfAsync([.. items.Select(p => p.Id)], ct))
@@ -435,10 +435,10 @@ internal static class ShopBrands
         if (items.Count > 0)
         {
             grid.Append("<div class=\"shop-grid\">");
-            // Products without active variants get an empty list. Cards show the first button and
-            // a link, but no stock information.
+            // Products without active variants get an empty list. Cards use the shop's default
+            // view (summary and price, no tags).
             foreach (var p in items) grid.Append(ShopPublic.CardHtml(ctx, cfg, p, varsBy.TryGetValue(p.Id, out var v) ? v : [],
-                new(FirstButton: true, Link: true, Stock: false)));
+                ShopPublic.CardView.Default));
             grid.Append("</div>");
         }
         var pager = new StringBuilder();

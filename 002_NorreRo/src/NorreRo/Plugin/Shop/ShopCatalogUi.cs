@@ -484,7 +484,7 @@ internal static class ShopCatalogUi
     public static string Active(IPluginContext ctx, ShopConfig cfg, CatalogState s,
         IReadOnlyDictionary<string, string>? brandNames = null)
     {
-        string N(double x) => ShopAttributes.FormatNumber(x, ctx.Locale, unit: true);
+        string N(double x) => ShopAttributes.FormatNumber(x, ctx.Locale, grouped: true);
         var chips = new List<(string Label, string Href)>();
         // Chip order is brands, search, tags, attribute filters, then price. Each href is the
         // current state minus that one item.

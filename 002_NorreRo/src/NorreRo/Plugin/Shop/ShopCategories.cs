@@ -63,7 +63,7 @@ internal static class ShopCategories
     /// entries so the picker still shows them.
     /// </para>
     /// </summary>
-    public static List<(Category C, int Depth)> Flatten(IReadOnlyList<Category> cats)
+    public static List<(Category Category, int Depth)> Flatten(IReadOnlyList<Category> cats)
     {
         var byId = ById(cats);
         // Roots are kept out of kids, so a self-parented row is never listed under itself and a

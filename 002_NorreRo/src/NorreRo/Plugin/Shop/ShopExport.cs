@@ -145,9 +145,9 @@ internal static class ShopExport
         // start of the day after "to", so the whole last day is covered: a to-day D becomes the
         // start of D+1.
         var (rows, _) = await store.OrdersAsync(
-            st, search: null, customer: 0, limit: 0, offset: 0, ct: ct,
-            fromUtc: from is { } f ? ShopArgs.DayStartUtc(f) : null,
-            toUtc: to is { } t ? ShopArgs.DayStartUtc(t.AddDays(1)) : null);
+            st, search: null, memberId: 0, skip: 0, take: 0, ct: ct,
+            sinceUtc: from is { } f ? ShopArgs.DayStartUtc(f) : null,
+            untilUtc: to is { } t ? ShopArgs.DayStartUtc(t.AddDays(1)) : null);
         // Rows are sorted by creation time ascending, whatever order the store returns them in.
         return rows.OrderBy(o => o.CreatedUtc).ToList();
     }
@@ -180,7 +180,7 @@ internal static class ShopExport
         // The header is a copy of ProductColumns, and the cells below must follow that exact
         // order.
         var rows = new List<List<string>> { ProductColumns.Select(c => c).ToList() };
-        foreach (var p in (await store.ProductsAsync(false, ct)).Rows)
+        foreach (var p in (await store.ProductsAsync(false, ct)).Items)
         {
             // Gallery URLs are joined with "|", the separator the import splits on; alt texts are
             // not exported, so a round trip leaves them empty.
@@ -234,7 +234,7 @@ internal static class ShopExport
         // import can find the product again.
         var rows = new List<List<string>> { VariantColumns.Select(c => c).ToList() };
         // Products are keyed by id so each variant can look up its product's slug.
-        var products = (await store.ProductsAsync(false, ct)).Rows.ToDictionary(p => p.Id);
+        var products = (await store.ProductsAsync(false, ct)).Items.ToDictionary(p => p.Id);
         foreach (var v in await store.VariantsOfAsync(products.Keys, ct))
         {
             // A variant is left out when it is inactive or its product is not among the loaded

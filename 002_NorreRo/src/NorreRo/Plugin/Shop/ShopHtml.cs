@@ -439,13 +439,13 @@ internal static class ShopHtml
 
     /// <summary>
     /// Projects Countries.All into value and label pairs for Select. The value is the country code.
-    /// The label is DeLabel when locale is exactly de, and EnLabel for anything else. The check is
+    /// The label is the German name when locale is exactly de, and the English one for anything else. The check is
     /// ordinal and exact, so de-DE, DE or an empty locale all get the English labels. The order is
     /// that of Countries.All. The projection is deferred and runs again each time the sequence is
     /// enumerated.
     /// </summary>
     public static IEnumerable<(string, string)> CountryOptions(string locale) =>
-        Countries.All.Select(c => (c.Code, locale == "de" ? c.DeLabel : c.EnLabel));
+        Countries.All.Select(c => (c.iso, locale == "de" ? c.de : c.en));
 
     /// <summary>
     /// Shows an order status as a coloured pill. The status decides the CSS class and so the

@@ -114,7 +114,7 @@ internal static class ShopOps
         // A non-integer or missing limit gives 25, and an integer is clamped, so 500 becomes 100
         // and 0 or -3 becomes 1.
         int limit = Whole(o["limit"], out long l) ? (int)Math.Clamp(l, 1, 100) : 25;
-        var (found2, total) = await store.OrdersAsync(status.Length > 0 ? status : null, null, 0, 0, limit, ct, fromUtc: since);
+        var (found2, total) = await store.OrdersAsync(status.Length > 0 ? status : null, null, 0, 0, limit, ct, sinceUtc: since);
         // Items for all listed orders are fetched in one call, and an order absent from the map is
         // shown with an empty item list.
         var itemMap = await store.ItemsOfOrdersAsync(found2.Select(x => x.Id), ct);

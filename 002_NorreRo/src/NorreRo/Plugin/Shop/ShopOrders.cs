@@ -571,7 +571,7 @@ internal static class ShopOrders
         // The customer mail gets the download lines and an invoice link that carries the access
         // token.
         await ShopMail.SendAsync(ctx, store2, "shop.order.paid", o2, items,
-            extraVars: v =>
+            extra: v =>
             {
                 v["downloads"]   = ShopMail.DownloadLines(ctx, o2, files, o2.Locale);
                 // Number and token are escaped so the link holds as a URL.
@@ -580,8 +580,8 @@ internal static class ShopOrders
         // The shop's own notice goes out only when a notify address is configured.
         if (cfg.NotifyEmail.Length > 0)
             await ShopMail.SendAsync(ctx, store2, "shop.admin.order", o2, items,
-                extraVars: v => v["admin_url"] = $"{ctx.Site.Origin}/admin/p/shop/orders/{o2.Id}",
-                toEmail: cfg.NotifyEmail, ct: ct);
+                extra: v => v["admin_url"] = $"{ctx.Site.Origin}/admin/p/shop/orders/{o2.Id}",
+                to: cfg.NotifyEmail, ct: ct);
         // Paid is always emitted; an automatically shipped order also emits shipped after it.
         await EmitAsync(ctx, "shop.order.paid", o2, ct);
         if (autoShipped)
@@ -794,7 +794,7 @@ internal static class ShopOrders
         // The customer is always mailed about a successful refund, unlike cancel and ship, which
         // take a flag.
         await ShopMail.SendAsync(ctx, new ShopStore(ctx.Data), "shop.order.refunded", order, items,
-            extraVars: v =>
+            extra: v =>
             {
                 // The amount of this operation, not the running total.
                 v["refund_amount"] = Money.Format(added, order.Currency, order.Locale);

@@ -32,7 +32,7 @@ internal static class ShopPageSamples
             "categories" => "/shop/categories",
             "tags" => "/shop/tags",
             "brands" => "/shop/brands",
-            "brand" => (await store.BrandsAsync(publicOnly: true, ct)).FirstOrDefault()
+            "brand" => (await store.BrandsAsync(activeOnly: true, ct)).FirstOrDefault()
                        is Brand br ? ShopUrls.Brand(br.Slug) : null,
             "cart" => "/shop/cart",
             "product" => (await store.FindProductsAsync(new ProductQuery { Take = 1, FeaturedOnly = false }, ct))

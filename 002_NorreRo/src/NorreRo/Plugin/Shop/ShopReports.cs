@@ -100,6 +100,10 @@ internal static partial class ShopReports
         return o.PaidUtc ?? o.CreatedUtc;
     }
 
+    /// <summary>Whether an order counts as a sale: the money came in (paid, shipped, completed),
+    /// or came in and went back (refunded, which counts net of its refund).</summary>
+    public static bool Counts(Order o) => OrderStatus.IsPaid(o.Status) || o.Status == OrderStatus.Refunded;
+
     /// <summary>One sales bucket (a day, or a month for long ranges).</summary>
     public sealed record Bucket(string Label, int Orders, long GrossCents, long TaxCents);
 

@@ -1621,7 +1621,7 @@ sealed class ShopStore
         return T("orders").InsertAsync(values, ct);
     }
 
-    public Task<int> UpdateOrderAsync(long id, IDictionary<string, object?> changes, CancellationToken ct = default)
+    public Task<int> UpdateOrderAsync(long id, Dictionary<string, object?> changes, CancellationToken ct = default)
     {
         // Copies the caller's changes into a new dictionary and adds updated, replacing any
         // updated key the caller passed. The caller's dictionary is left unchanged.
@@ -1631,7 +1631,7 @@ sealed class ShopStore
 
     /// <summary>Status change with the cancel reason in the same write. Empty clears
     /// the reason.</summary>
-    internal Task<int> SetStatusAsync(long id, string status, string cancelReason, CancellationToken ct = default) =>
+    internal Task<int> SetStatusAsync(long id, string status, string cancelReason = "", CancellationToken ct = default) =>
         T("orders").UpdateAsync(id, new Dictionary<string, object?>
         {
             ["status"] = status,

@@ -255,7 +255,7 @@ internal static class StripePayments
             if (status == "complete")
                 await ApplySessionAsync(ctx, cfg, store, session, ct);
             else if (status == "expired")
-                await ShopOrders.CancelAsync(ctx, cfg, order.Id, "expired", "stripe", "Stripe-Sitzung abgelaufen, nicht bezahlt", restock: true, ct: ct);
+                await ShopOrders.CancelAsync(ctx, cfg, order.Id, "expired", "stripe", "Stripe-Sitzung abgelaufen, nicht bezahlt", notifyCustomer: true, ct: ct);
         }
         catch (StripeException ex) { ctx.Log("Abgleich " + order.Number + ": " + ex.Message); }
     }
