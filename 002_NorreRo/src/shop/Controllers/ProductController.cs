@@ -135,7 +135,7 @@ namespace Shop.Controllers
                 for (int i = 0; i < Request.Files.Count; i++)
                 {
                     HttpPostedFileBase file = Request.Files[i];
-                    file.SaveAs(Server.MapPath(@"~\UploadedFiles\" + Path.GetFileName(file.FileName)));
+                    file.SaveAs(Server.MapPath("~/UploadedFiles/" + Path.GetFileName(file.FileName)));
                 }
                 return View("Index");
             }
