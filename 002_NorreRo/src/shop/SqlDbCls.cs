@@ -1,5 +1,5 @@
 using System.Data;
-using System.Data.OleDb;
+using System.Data.Odbc;
 using System.Configuration;
 
 namespace shop
@@ -21,20 +21,20 @@ namespace shop
 
 		public void ExecuteSql()
 		{
-			OleDbConnection myConnection = new OleDbConnection(connStr);
+			OdbcConnection myConnection = new OdbcConnection(connStr);
 			if (myConnection.State.ToString()=="open")
 				myConnection.Close();
 			myConnection.Open();
-			OleDbCommand myCommand = new OleDbCommand(strSql,myConnection);
+			OdbcCommand myCommand = new OdbcCommand(strSql,myConnection);
 			myCommand.ExecuteNonQuery();
 			myConnection.Close();
 		}
 
 		public DataSet SelectSql()
 		{
-			OleDbConnection myConn = new OleDbConnection(connStr);
+			OdbcConnection myConn = new OdbcConnection(connStr);
 			//连接SQL服务器并创建数据集
-			OleDbDataAdapter myAdapter = new OleDbDataAdapter(strSql, myConn);
+			OdbcDataAdapter myAdapter = new OdbcDataAdapter(strSql, myConn);
 			DataSet myDataSet = new DataSet();
 			//用产生的数据列表填充数据集
 			myAdapter.Fill(myDataSet,"My");
@@ -45,9 +45,9 @@ namespace shop
 		
 		public DataSet SelectFromDb()
 		{
-			OleDbConnection myConn = new OleDbConnection(connStr);
+			OdbcConnection myConn = new OdbcConnection(connStr);
 			//连接SQL服务器并创建数据集
-			OleDbDataAdapter myAdapter = new OleDbDataAdapter(strSql, myConn);
+			OdbcDataAdapter myAdapter = new OdbcDataAdapter(strSql, myConn);
 			DataSet myDataSet = new DataSet();
 			//用产生的数据列表填充数据集
 			myAdapter.Fill(myDataSet,"My");

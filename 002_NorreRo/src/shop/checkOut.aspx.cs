@@ -165,7 +165,7 @@ namespace shop
 					SqlDbCls myorder=new SqlDbCls(sql);
 					myorder.ExecuteSql();
 					//get a OrderId
-					string mySql="select top 1 OrderId,UserId from Orders where UserId="+int.Parse(this.hiUserId.Value).ToString()+" order by OrderId desc";
+					string mySql="select OrderId,UserId from Orders where UserId="+int.Parse(this.hiUserId.Value).ToString()+" order by OrderId desc limit 1";
 					SqlDbCls myCls=new SqlDbCls(mySql);
 					DataSet myData=new DataSet("My");
 					myData=myCls.SelectSql();

@@ -47,6 +47,7 @@ namespace shop
 			fileName=fileName.Replace("-","");
 			fileName=fileName.Replace(":","");
 			fileName=fileName.Replace(" ","");
+			fileName=fileName.Replace("/","");
 			//get the file's extension
 			string filePath=File1.PostedFile.FileName;
 			int Step=filePath.IndexOf(".");  

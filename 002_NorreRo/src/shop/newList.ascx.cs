@@ -20,7 +20,7 @@ namespace shop
 			if(!IsPostBack)
 			{
 				//Collect one by one
-				string mysql="Select top 5 NewsId,NewsTitle from News where NewsType=1 order by NewsId desc";
+				string mysql="Select NewsId,NewsTitle from News where NewsType=1 order by NewsId desc limit 5";
 				SqlDbCls sqlDbCls=new SqlDbCls(mysql);
 				DataSet myData=new DataSet("My");
 				myData=sqlDbCls.SelectSql();

@@ -14,7 +14,7 @@ namespace shop
 		{
 			if(!IsPostBack)
 			{
-				string strSql = "Select top 30 ProductId,PName,PPrice,PMemberPrice,PClick from Product where PStock>0 order by PClick desc";
+				string strSql = "Select ProductId,PName,PPrice,PMemberPrice,PClick from Product where PStock>0 order by PClick desc limit 30";
 				SqlDbCls mySqlDbCls = new SqlDbCls(strSql);
 				DataGrid1.DataSource = mySqlDbCls.SelectSql();
 				DataGrid1.DataBind();

@@ -20,7 +20,7 @@ namespace shop.Controls
 			if(!IsPostBack)
 			{
 				//Collect one by one
-				string mysql="Select top 8 NewsId,NewsTitle from News where NewsType=2 order by NewsId desc";
+				string mysql="Select NewsId,NewsTitle from News where NewsType=2 order by NewsId desc limit 8";
 				SqlDbCls sqlDbCls=new SqlDbCls(mysql);
 				DataSet myData=new DataSet("My");
 				myData=sqlDbCls.SelectSql();

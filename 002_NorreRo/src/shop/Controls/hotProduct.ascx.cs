@@ -17,7 +17,7 @@ namespace shop.Controls
 			// 在此处放置用户代码以初始化页面
 			if(!IsPostBack)
 			{
-				string mysql="Select top 6 ProductId,PName,PPicture,PPrice,PMemberPrice,PClick from Product where PStock>0 order by PClick desc,PName";
+				string mysql="Select ProductId,PName,PPicture,PPrice,PMemberPrice,PClick from Product where PStock>0 order by PClick desc,PName limit 6";
 				SqlDbCls sqlDbCls=new SqlDbCls(mysql);
 				DataList1.DataSource=sqlDbCls.SelectSql();
 				DataList1.DataBind();

@@ -17,7 +17,7 @@ namespace shop.Controls
 			// 在此处放置用户代码以初始化页面
 			if(!IsPostBack)
 			{
-				string mysql="Select top 3 ProductId,PName,PPicture,PPrice,PMemberPrice from Product where PStock>0 order by ProductId desc";
+				string mysql="Select ProductId,PName,PPicture,PPrice,PMemberPrice from Product where PStock>0 order by ProductId desc limit 3";
 				SqlDbCls sqlDbCls=new SqlDbCls(mysql);
 				DataList1.DataSource=sqlDbCls.SelectSql();
 				DataList1.DataBind();

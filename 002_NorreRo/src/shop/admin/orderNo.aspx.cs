@@ -142,7 +142,7 @@ namespace shop.admin
 				}
 				else if(lei.Text=="now")
 				{
-					mySql="Select * from Orders where OrderDate>#"+DateTime.Today.ToString()+"# order by OrderId desc";
+					mySql="Select * from Orders where OrderDate>'"+DateTime.Today.ToString()+"' order by OrderId desc";
 				}
 				selectDb();
 			}

@@ -1,0 +1,23 @@
+-- The shop's database on PostgreSQL (it was an Access database). Names as the code spells them; unquoted, so
+-- PostgreSQL folds them to lower case and the code's mixed spellings (product/Product, Aclass/AClass) all match.
+CREATE TABLE AClass (AClassId SERIAL PRIMARY KEY, AClassName VARCHAR(50) NOT NULL);
+CREATE TABLE BClass (BClassId SERIAL PRIMARY KEY, BClassName VARCHAR(50) NOT NULL, AClassName VARCHAR(50) NOT NULL);
+CREATE TABLE Product (ProductId SERIAL PRIMARY KEY, PName VARCHAR(100) NOT NULL, BClassNmae VARCHAR(50),
+  PPrice DECIMAL(10,2) NOT NULL DEFAULT 0, PMemberPrice INT NOT NULL DEFAULT 0, PStock INT NOT NULL DEFAULT 0,
+  PClick INT NOT NULL DEFAULT 0, PTime TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP, PPicture VARCHAR(255),
+  PDetail TEXT, Detail1 VARCHAR(255), Detail2 VARCHAR(255), Detail3 VARCHAR(255), Detail4 VARCHAR(255));
+CREATE TABLE Users (UserId SERIAL PRIMARY KEY, UserName VARCHAR(50) NOT NULL, Pwd VARCHAR(50) NOT NULL,
+  Question VARCHAR(100), Answer VARCHAR(100), Name VARCHAR(50), sex VARCHAR(10), Phone VARCHAR(50),
+  Email VARCHAR(100), Address VARCHAR(255), Post VARCHAR(20));
+CREATE TABLE Orders (OrderId SERIAL PRIMARY KEY, UserId INT NOT NULL, LinkMan VARCHAR(50), Email VARCHAR(100),
+  Phone VARCHAR(50), PostalCode VARCHAR(20), Address VARCHAR(255), ReMark TEXT, SongHuoQixian VARCHAR(50),
+  SongHuoFangShi VARCHAR(50), YiWaiChuLi VARCHAR(100), Result VARCHAR(20) NOT NULL DEFAULT '未处理',
+  OrderDate TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE OrdersDetail (OrderId INT NOT NULL, ProductId INT NOT NULL, Quantity INT NOT NULL, UnitCost INT NOT NULL,
+  ProductName VARCHAR(100));
+CREATE TABLE News (NewsId SERIAL PRIMARY KEY, NewsTitle VARCHAR(200) NOT NULL, NewsType INT NOT NULL DEFAULT 1,
+  NewsContent TEXT, NewsTime TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE ReView (ReViewId SERIAL PRIMARY KEY, ProductId INT NOT NULL, GuestName VARCHAR(50), GuestContent TEXT,
+  time TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP);
+-- The administrators (admin/login.aspx); the MVC part's Admin model has the same columns.
+CREATE TABLE Admins (Id SERIAL PRIMARY KEY, name VARCHAR(50) NOT NULL, password VARCHAR(50) NOT NULL);
