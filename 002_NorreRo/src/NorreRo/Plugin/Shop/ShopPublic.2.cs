@@ -88,6 +88,15 @@ internal static partial class ShopPublic
             + $"<button class=\"shop-btn ghost\" type=\"submit\">{ShopHtml.E(ctx.T("shop.coupon.remove"))}</button></form>";
     }
 
+    /// <summary>An amount in the shop's currency, written the visitor's way (Money.Format).</summary>
+    internal static string M(IPluginContext ctx, ShopConfig cfg, long cents) => Money.Format(cents, cfg.Currency, ctx.Locale);
+
+    /// <summary>A number for attributes, ids and URLs: invariant digits (ShopHtml.Intl).</summary>
+    internal static string Intl(long n) => ShopHtml.Intl(n);
+
+    /// <summary>The host's antiforgery field for a posted form.</summary>
+    private static string Csrf(IPluginContext ctx) => ctx.Antiforgery;
+
     /// <summary>
     /// Null becomes empty, then the text is trimmed and cut to max characters; "  Berlin  " with
     /// max 3 gives "Ber". A negative max makes Substring throw.

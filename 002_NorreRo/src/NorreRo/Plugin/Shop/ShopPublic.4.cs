@@ -14,6 +14,49 @@ namespace NorreRo.Plugin.Shop;
 
 internal static partial class ShopPublic
 {
+    /// <summary>/shop and /shop/categories/{slug}: the catalog page in the "catalog" role.</summary>
+    public static async Task<PluginResult> CatalogAsync(IPluginContext ctx, CancellationToken ct)
+        => await ShopPageHost.RunAsync(ctx, "catalog", await CatalogViewAsync(ctx, ct), ct);
+
+    /// <summary>The whole catalog page as a view, also for the page role's preview.</summary>
+    internal static Task<PageView> CatalogViewAsync(IPluginContext ctx, CancellationToken ct)
+        => CategoryAsync(null, ctx, ct);
+
+    /// <summary>
+    /// /shop/filters?group=…: the full option list of one filter group for the "show more" dialog.
+    /// A named group always ends in an answer of its own (fragment or 404), which RunAsync hands
+    /// back as it is.
+    /// </summary>
+    public static async Task<PluginResult> FilterOptionsAsync(IPluginContext ctx, CancellationToken ct)
+        => await ShopPageHost.RunAsync(ctx, "catalog", await CategoryAsync(ctx.Request.Q("group").Trim(), ctx, ct), ct);
+
+    /// <summary>The page number from <c>?page=</c>; anything missing, unreadable or below 1 is page 1.</summary>
+    internal static int PageOf(IPluginContext ctx)
+        => int.TryParse(ctx.Request.Q("page"), System.Globalization.NumberStyles.None,
+            System.Globalization.CultureInfo.InvariantCulture, out var page) && page > 0 ? page : 1;
+
+    /// <summary>Label of a sort key from <see cref="ProductQuery.Sorts"/>; the empty key is the shop's own order.</summary>
+    internal static string SortLabel(IPluginContext ctx, string key) => ctx.T(key switch
+    {
+        "new" => "shop.sort.new",
+        "price_asc" => "shop.sort.priceAsc",
+        "price_desc" => "shop.sort.priceDesc",
+        "name" => "shop.sort.name",
+        _ => "shop.sort.manual",
+    });
+
+    /// <summary>"1 Produkt" or "{n} Produkte".</summary>
+    internal static string ProductCount(IPluginContext ctx, int n)
+        => n == 1 ? ctx.T("shop.productOne") : ctx.T("shop.productMany", n);
+
+    /// <summary>
+    /// One category as a tile (picture, name, product count) for the subcategory row and the
+    /// category block; without a usable picture the image area stays an empty placeholder.
+    /// </summary>
+    internal static string CategoryTile(IPluginContext ctx, ShopConfig cfg, Category c, int count, string url)
+        => $"<a class=\"shop-subcat\" href=\"{ShopHtml.E(url)}\"><span class=\"img\"{ShopImages.Style(ctx, cfg, c.Image, 640)}></span>"
+           + $"<span class=\"name\">{ShopHtml.E(c.Name)}</span><span class=\"shop-muted\" title=\"{ShopHtml.E(ProductCount(ctx, count))}\">{Intl(count)}</span></a>";
+
     /// <summary>
     /// A non-null group is the name of the filter group whose full option list is returned as a
     /// fragment; null renders the whole page.
@@ -242,7 +285,7 @@ internal static partial class ShopPublic
             {
                 crumbs.Append(crumb.Id == current.Id
                     ? " › " + ShopHtml.E(crumb.Name)
-                    : $" › <a href=\"{ShopHtml.E(CatalogUrl(crumb.Slug, "", "", "", 1, null))}\">{ShopHtml.E(crumb.Name)}</a>");
+                    : $" › <a href=\"{ShopHtml.E(ShopUrls.Catalog(crumb.Slug, "", "", "", 1, null))}\">{ShopHtml.E(crumb.Name)}</a>");
             }
             crumbs.Append("</p>");
 
@@ -258,7 +301,7 @@ internal static partial class ShopPublic
             {
                 children.Append("<div class=\"shop-subcats\">");
                 foreach (var sub in subs)
-                    children.Append(CategoryTile(ctx, cfg, sub, catCounts.GetValueOrDefault(sub.Slug), CatalogUrl(sub.Slug, "", "", "", 1, null)));
+                    children.Append(CategoryTile(ctx, cfg, sub, catCounts.GetValueOrDefault(sub.Slug), ShopUrls.Catalog(sub.Slug, "", "", "", 1, null)));
                 children.Append("</div>");
             }
         }
@@ -337,7 +380,7 @@ internal static partial class ShopPublic
                 {
                     pager.Append(n == page
                         ? $"<span class=\"on\">{n}</span>"
-                        : $"<a href=\"{ShopHtml.E(CatalogUrl(cat, tag, search, sort, n, pageExtra))}\">{n}</a>");
+                        : $"<a href=\"{ShopHtml.E(ShopUrls.Catalog(cat, tag, search, sort, n, pageExtra))}\">{n}</a>");
                 }
                 pager.Append("</div>");
             }

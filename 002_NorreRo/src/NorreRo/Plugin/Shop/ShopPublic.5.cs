@@ -12,7 +12,7 @@ namespace NorreRo.Plugin.Shop;
 
 internal static partial class ShopPublic
 {
-    internal static async Task<PluginResult> HandleAsync(IPluginContext ctx, CancellationToken ct)
+    internal static async Task<PluginResult> CheckoutAsync(IPluginContext ctx, CancellationToken ct)
     {
         var cfg = ShopConfig.From(ctx.Settings);
         var store = ShopStore.Public(ctx);
@@ -190,7 +190,7 @@ internal static partial class ShopPublic
                 // default only when no stored address was found earlier.
                 if (memberId > 0 && ctx.Request.Form.ContainsKey("save_address"))
                     await store.SaveAddressAsync(0, memberId, billing.Line1,
-                        billing with { Phone = phone }, makeDefault: account is null);
+                        billing with { Phone = phone }, isDefault: account is null);
 
                 // The placed event fires before payment handling, so it also fires for orders that
                 // are cancelled below.

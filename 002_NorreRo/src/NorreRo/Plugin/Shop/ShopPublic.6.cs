@@ -32,6 +32,20 @@ internal static partial class ShopPublic
         // "/shop/order/A-1?t=x".
         var back = "/shop/order/" + Uri.EscapeDataString(order.Number)
                  + (token.Length > 0 ? "?t=" + Uri.EscapeDataString(token) : "");
+        // Amounts, dates and invoice links of this page. An invoice link carries the same token as
+        // the page, so InvoiceAsync grants the same access; a null number asks for the order's
+        // invoice, any other the named credit note, and pdf asks for the file. The link comes back
+        // escaped for the attribute it goes into.
+        string Money(ShopConfig c, long cents) => M(ctx, c, cents);
+        string Aby(DateTime utc) => LocalDate(utc);
+        string InvoiceLink(string? number, bool pdf)
+        {
+            var query = new List<string>();
+            if (pdf) query.Add("pdf=1");
+            if (token.Length > 0) query.Add("t=" + Uri.EscapeDataString(token));
+            if (number is not null) query.Add("doc=" + Uri.EscapeDataString(number));
+            return ShopHtml.E("/shop/invoice/" + Uri.EscapeDataString(order.Number) + (query.Count > 0 ? "?" + string.Join("&", query) : ""));
+        }
         string? message = null;
         string messageKind = "info";
 
@@ -42,7 +56,7 @@ internal static partial class ShopPublic
             if (ctx.Request.Action == "cancel" && order.Status == "awaiting_payment")
             {
                 await ShopOrders.CancelAsync(ctx, cfg, order.Id, "customer", "customer",
-                    "Vom Kunden storniert", restockStock: true, ct);
+                    "Vom Kunden storniert", notifyCustomer: true, ct);
                 // Redirecting after the POST means a reload does not submit the cancellation
                 // again.
                 return PluginResult.Redirect(back);

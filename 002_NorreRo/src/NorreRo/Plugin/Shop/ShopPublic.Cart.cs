@@ -306,4 +306,51 @@ internal static partial class ShopPublic
         // The cart page is marked NoIndex, so search engines are told not to index it.
         return await ShopPageHost.RunAsync(ctx, "cart", new PageView(null, ctx.T("shop.cart"), null, metaCart, innerHtml) { NoIndex = true }, ct).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Shipping estimate on the cart page for a country the visitor picks (?country=, else the
+    /// shop's home country). It runs the same chain the checkout runs (tax for the destination,
+    /// the coupon, the rates that cover the country and the cart's weight) and lists every option,
+    /// the total with the option the checkout would preselect, and how much is missing to that
+    /// option's free-shipping threshold. Carts without goods to ship get nothing.
+    /// </summary>
+    private static async Task<string> ShippingEstimateAsync(IPluginContext ctx, ShopConfig cfg, ShopStore store,
+        PricedCart cart, string couponCode, CancellationToken ct)
+    {
+        if (!cart.NeedsShipping)
+            return "";
+        var wanted = ctx.Request.Q("country").Trim().ToUpperInvariant();
+        var country = Countries.Known(wanted) ? wanted : cfg.HomeCountry;
+        var chain = await ShopOrders.ChainAsync(ctx, cfg, store, cart, await store.RatesAsync(true, ct).ConfigureAwait(false),
+            country, country, couponCode, ctx.Member?.Email ?? "", 0, ct).ConfigureAwait(false);
+        var sb = new System.Text.StringBuilder("<div class=\"shop-est\">");
+        sb.Append($"<form method=\"get\" action=\"/shop/cart\" class=\"shop-est-form\"><label>{ShopHtml.E(ctx.T("shop.est.title"))}</label>")
+            .Append(ShopHtml.Select("country", country, ShopHtml.CountryOptions(ctx.Locale)))
+            .Append($"<button class=\"shop-btn ghost\" type=\"submit\">{ShopHtml.E(ctx.T("shop.est.show"))}</button></form>");
+        if (chain.Options.Count == 0)
+            sb.Append($"<p class=\"shop-muted\">{ShopHtml.E(ctx.T("shop.est.none", Countries.Name(country, ctx.Locale)))}</p>");
+        else
+        {
+            sb.Append("<ul class=\"shop-est-list\">");
+            foreach (ShippingOption o in chain.Options)
+                sb.Append($"<li><span>{ShopHtml.E(o.Rate.Name)}</span><span>{ShopHtml.E(o.PriceCents == 0 || chain.Cart.FreeShipping ? ctx.T("shop.free") : M(ctx, cfg, o.PriceCents))}</span></li>");
+            sb.Append("</ul>");
+            ShopOrders.Totals totals = ShopOrders.Compute(chain.Cart, chain.Chosen, cfg);
+            sb.Append($"<div class=\"shop-est-total\"><span>{ShopHtml.E(ctx.T("shop.est.total"))}</span><span>{ShopHtml.E(M(ctx, cfg, totals.Total))}</span></div>");
+            if (chain.Chosen is { PriceCents: > 0 } chosen && !chain.Cart.FreeShipping && chosen.Rate.FreeFromCents > chain.Cart.SubtotalCents)
+                sb.Append($"<p class=\"shop-small\">{ShopHtml.E(ctx.T("shop.est.untilFree", M(ctx, cfg, chosen.Rate.FreeFromCents - chain.Cart.SubtotalCents)))}</p>");
+        }
+        return sb.Append($"<p class=\"shop-muted shop-small\">{ShopHtml.E(ctx.T("shop.est.note"))}</p></div>").ToString();
+    }
+
+    /// <summary>
+    /// Shortcuts from the cart straight to the checkout with PayPal or the card provider already
+    /// chosen (the checkout reads ?pay= on its first view); only providers that are ready appear.
+    /// </summary>
+    private static string ExpressHtml(IPluginContext ctx, ShopConfig cfg)
+    {
+        string buttons = (cfg.PayPalReady ? $"<a class=\"shop-btn ghost\" href=\"/shop/checkout?pay={Payments.PayPal}\">{ShopHtml.E(ctx.T("shop.express.paypal"))}</a>" : "")
+            + (cfg.StripeReady ? $"<a class=\"shop-btn ghost\" href=\"/shop/checkout?pay={Payments.Stripe}\">{ShopHtml.E(ctx.T("shop.express.card"))}</a>" : "");
+        return buttons.Length == 0 ? "" : $"<div class=\"shop-express\"><span class=\"shop-muted shop-small\">{ShopHtml.E(ctx.T("shop.express.or"))}</span>{buttons}</div>";
+    }
 }

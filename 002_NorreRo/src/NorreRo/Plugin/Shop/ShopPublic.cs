@@ -23,6 +23,91 @@ static partial class ShopPublic {
             + (p.SavePercent >= 1 ? " <span class=\"shop-badge ok\">" + ShopHtml.E(ctx.T("shop.save", p.SavePercent)) + "</span>" : "");
 
     /// <summary>
+    /// The price as shown on cards and the product page. Variant prices are the base price plus
+    /// each delta, never below zero; when they differ the cheapest is shown as "from …".
+    /// </summary>
+    internal static string PriceText(IPluginContext ctx, ShopConfig cfg, Product p, IReadOnlyList<Variant> variants) {
+        if (variants.Count == 0) {
+            return M(ctx, cfg, p.PriceCents);
+        }
+        var prices = variants.Select(v => Math.Max(0, p.PriceCents + v.PriceDeltaCents)).ToList();
+        return prices.Min() == prices.Max() ? M(ctx, cfg, prices[0]) : ctx.T("shop.from", M(ctx, cfg, prices.Min()));
+    }
+
+    /// <summary>
+    /// Whether one variant can still be bought: a variant that tracks its own stock needs some
+    /// left, otherwise the product's stock counts when it is tracked (the rule ShopOrders.PriceAsync
+    /// prices the cart by).
+    /// </summary>
+    internal static bool VariantAvailable(Product p, Variant v)
+        => v.TrackStock ? v.Stock > 0 : !p.TrackStock || p.Stock > 0;
+
+    /// <summary>
+    /// Sold out: with variants, when none of them is available; without, when the product tracks
+    /// its stock and has none left.
+    /// </summary>
+    internal static bool SoldOut(Product p, IReadOnlyList<Variant> variants)
+        => variants.Count > 0 ? !variants.Any(v => VariantAvailable(p, v)) : p.TrackStock && p.Stock <= 0;
+
+    /// <summary>
+    /// The reassurance list under the add-to-cart button: how the goods arrive (download, free
+    /// shipping from the lowest threshold of an active rate to the home country, or shipping),
+    /// secure online payment when a card or PayPal provider is ready, and the withdrawal terms when
+    /// they have an address. Pick-up-only goods get no delivery line.
+    /// </summary>
+    static async Task<string> TrustHtmlAsync(IPluginContext ctx, ShopConfig cfg, ShopStore store, Product p, CancellationToken ct) {
+        var items = new List<(string Icon, string Html)>();
+        if (p.IsDigital) {
+            items.Add(("<path d=\"M12 4v11M7 10l5 5 5-5M5 20h14\"/>", ShopHtml.E(ctx.T("shop.trust.instant"))));
+        } else if (!p.PickupOnly) {
+            var freeFrom = (await store.RatesAsync(true, ct))
+                .Where(r => !r.Pickup && r.FreeFromCents > 0 && r.Covers(cfg.HomeCountry))
+                .Select(r => r.FreeFromCents)
+                .DefaultIfEmpty(0)
+                .Min();
+            items.Add(("<path d=\"M3 6h11v9H3zM14 9h4l3 3v3h-7\"/><circle cx=\"7\" cy=\"17\" r=\"2\"/><circle cx=\"17\" cy=\"17\" r=\"2\"/>",
+                ShopHtml.E(freeFrom > 0 ? ctx.T("shop.trust.freeFrom", M(ctx, cfg, freeFrom)) : ctx.T("shop.trust.ships"))));
+        }
+        if (cfg.StripeReady || cfg.PayPalReady) {
+            items.Add(("<rect x=\"5\" y=\"11\" width=\"14\" height=\"9\" rx=\"2\"/><path d=\"M8 11V8a4 4 0 0 1 8 0v3\"/>", ShopHtml.E(ctx.T("shop.trust.secure"))));
+        }
+        if (cfg.WithdrawalUrl.Length > 0) {
+            items.Add(("<path d=\"M9 14 4 9l5-5\"/><path d=\"M4 9h10a6 6 0 0 1 0 12h-3\"/>",
+                $"<a href=\"{ShopHtml.E(cfg.WithdrawalUrl)}\" target=\"_blank\" rel=\"noopener\">{ShopHtml.E(ctx.T("shop.trust.withdrawal"))}</a>"));
+        }
+        return items.Count == 0 ? "" : "<ul class=\"shop-trust\">"
+            + string.Concat(items.Select(i => $"<li><svg viewBox=\"0 0 24 24\" aria-hidden=\"true\">{i.Icon}</svg><span>{i.Html}</span></li>"))
+            + "</ul>";
+    }
+
+    /// <summary>
+    /// The product's attribute values as a two-column table, in the attributes' own order. Only
+    /// attributes that apply to the product's category and hold a value are listed; the brand, when
+    /// the product has an active one, heads the table as a link to its page and takes the place of
+    /// a brand attribute's stored text.
+    /// </summary>
+    static async Task<string> AttributesTableAsync(IPluginContext ctx, ShopStore store, Product p, Brand? brand, CancellationToken ct) {
+        var attrs = await store.AttributesAsync(ct);
+        var cats = await store.CategoriesAsync(ct);
+        var values = await store.ProductValuesAsync(p.Id, ct);
+        var brandAttr = ShopAdminBrands.BrandAttribute(attrs);
+        var rows = new System.Text.StringBuilder();
+        if (brand != null) {
+            rows.Append($"<tr><th>{ShopHtml.E(brandAttr?.Name ?? ctx.T("shop.brand"))}</th><td><a href=\"{ShopHtml.E(ShopUrls.Brand(brand.Slug))}\">{ShopHtml.E(brand.Name)}</a></td></tr>");
+        }
+        foreach (var a in attrs) {
+            if ((brand != null && a.Id == brandAttr?.Id) || !ShopAttributes.AppliesTo(a, cats, p.Category)) {
+                continue;
+            }
+            var shown = ShopAttributes.Show(a, values.GetValueOrDefault(a.Id) ?? new List<string>(), ctx.T("shop.attrYes"), ctx.Locale);
+            if (shown.Length > 0) {
+                rows.Append($"<tr><th>{ShopHtml.E(a.Name)}</th><td>{ShopHtml.E(shown)}</td></tr>");
+            }
+        }
+        return rows.Length == 0 ? "" : $"<h3 class=\"shop-attrh\">{ShopHtml.E(ctx.T("shop.attributes"))}</h3><table class=\"shop-attrs\">{rows}</table>";
+    }
+
+    /// <summary>
     /// Fills the "card" template with both raw values and ready-made HTML fragments, so a theme can
     /// use either; the flags in CardView blank out the summary, price and tag fields without
     /// removing the keys.
