@@ -55,8 +55,9 @@ public interface IPluginSite
     IEnumerable<string> Locales { get; }
     /// <summary>The URL prefix of a locale: "" for the default language, else "/en" and so on.</summary>
     string LocalePrefix(string locale);
-    /// <summary>Strips scripts and unsafe attributes from operator HTML.</summary>
-    string SanitizeHtml(string html);
+    /// <summary>Strips scripts, event attributes and unsafe URLs from HTML; null stays null.</summary>
+    [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull(nameof(html))]
+    string? SanitizeHtml(string? html);
     /// <summary>The URL of a media image scaled to at most width pixels.</summary>
     string ImageUrl(string url, int width);
     /// <summary>The focus point the media library keeps for an image ("x% y%"), "" when none.</summary>
@@ -123,7 +124,9 @@ public sealed class RequestData
     public string? Query(string name) => QueryValues.TryGetValue(name, out var v) ? v : null;
     /// <summary>A route value, "" when absent.</summary>
     public string R(string name) => RouteValues.TryGetValue(name, out var v) ? v : "";
-    public string? Header(string name) => Headers.TryGetValue(name, out var v) ? v : null;
+    /// <summary>A request header, "" when absent.</summary>
+    public string Header(string name) => Headers.TryGetValue(name, out var v) ? v : "";
+    /// <summary>A cookie value, null when absent.</summary>
     public string? Cookie(string name) => Cookies.TryGetValue(name, out var v) ? v : null;
     public UploadedFile? File(string name) => Files.TryGetValue(name, out var f) && f.Length > 0 ? f : null;
     /// <summary>The body parsed as JSON, null when it is empty or not JSON.</summary>

@@ -56,8 +56,8 @@ public sealed record UiStack(IReadOnlyList<UiNode?> Children) : UiNode;
 public sealed record UiInline(IReadOnlyList<UiNode?> Children) : UiNode;
 /// <summary>A grid whose cells are at least MinWidth pixels wide.</summary>
 public sealed record UiGrid(int MinWidth, IReadOnlyList<UiNode?> Children) : UiNode;
-/// <summary>A main column and a side column (stacked on phones).</summary>
-public sealed record UiColumns(IReadOnlyList<UiNode?> Main, IReadOnlyList<UiNode?> Side) : UiNode;
+/// <summary>Two columns side by side (stacked on phones).</summary>
+public sealed record UiColumns(IReadOnlyList<UiNode?> Left, IReadOnlyList<UiNode?> Right) : UiNode;
 /// <summary>A card with an optional title.</summary>
 public sealed record UiCard(string? Title, IReadOnlyList<UiNode?> Children) : UiNode;
 /// <summary>The head of a page: optional back link, title and action buttons.</summary>
@@ -166,7 +166,7 @@ public sealed record UiSelect(string Name, string Label, string Value, IReadOnly
     public string? Help { get; init; }
 }
 
-/// <summary>A comma-separated tag input with suggestions.</summary>
+/// <summary>A tag input with suggestions, posting the tags comma separated under Name.</summary>
 public sealed record UiTags(string Name, string Label, string Value, IReadOnlyList<string> Suggestions) : UiNode
 {
     public string? Help { get; init; }
@@ -181,7 +181,7 @@ public sealed record UiImage(string Name, string Label, string Value) : UiNode
     public string? FocusDefault { get; init; }
 }
 
-/// <summary>A media list editor posting a JSON array of {url} objects.</summary>
+/// <summary>A media list editor posting a JSON array of {"url", "alt"} objects under Name.</summary>
 public sealed record UiMediaList(string Name, string Label, string Json) : UiNode;
 
 public sealed record UiFile(string Name, string Label, string? Accept) : UiNode;
@@ -219,10 +219,12 @@ public sealed record UiTable(IReadOnlyList<UiColumn> Columns, IReadOnlyList<UiTa
 /// <summary>A column of a row editor.</summary>
 public sealed record UiRowColumn(string Name, string Label, UiRowCell Cell, string? Placeholder, string? Width) : UiNode;
 
-/// <summary>The values of one row of a row editor, in column order (the first being the row id).</summary>
+/// <summary>The values of one row of a row editor: the row id first (posted as a hidden "id" cell, "" for a new row),
+/// then one value per column in column order.</summary>
 public sealed record UiRowValue(IReadOnlyList<string?> Values) : UiNode;
 
-/// <summary>Editable rows posted as Name + "_" + column + "_" + index fields (and Name + "_count").</summary>
+/// <summary>Editable rows (add, remove, reorder, at most MaxRows when set). Posts "{Name}.count" and, per row i from 0,
+/// "{Name}.{i}.id" and "{Name}.{i}.{column name}".</summary>
 public sealed record UiRowEditor(string Name, string Label, IReadOnlyList<UiRowColumn> Columns, IReadOnlyList<UiRowValue> Rows, string AddLabel) : UiNode
 {
     public string? EmptyText { get; init; }
@@ -236,7 +238,7 @@ public static class Ui
     public static UiStack Stack(params IEnumerable<UiNode?> children) => new(children.ToList());
     public static UiInline Inline(params IEnumerable<UiNode?> children) => new(children.ToList());
     public static UiGrid Grid(int minWidth, params IEnumerable<UiNode?> children) => new(minWidth, children.ToList());
-    public static UiColumns Columns(IEnumerable<UiNode?> main, IEnumerable<UiNode?> side) => new(main.ToList(), side.ToList());
+    public static UiColumns Columns(IEnumerable<UiNode?> left, IEnumerable<UiNode?> right) => new(left.ToList(), right.ToList());
     public static UiCard Card(string? title, params IEnumerable<UiNode?> children) => new(title, children.ToList());
     public static UiCard Card(params IEnumerable<UiNode?> children) => new(null, children.ToList());
     public static UiPageHead PageHead(string? back = null, string title = "", params IEnumerable<UiNode?> actions) =>
