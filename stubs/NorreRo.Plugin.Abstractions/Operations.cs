@@ -29,9 +29,6 @@ public sealed record PluginOperationSpec
     public bool Undo { get; init; }
     public bool Writes { get; init; }
     public bool System { get; init; }
-
-    /// <summary>The operation changes data (either flag).</summary>
-    public bool ChangesData => Destructive || Writes;
 }
 
 /// <summary>An image the host loaded and converted to JPEG.</summary>
