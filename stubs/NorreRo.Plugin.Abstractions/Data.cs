@@ -9,12 +9,14 @@ public interface IPluginData
 {
     /// <summary>A declared table by name. Every table has an "id" column (long, assigned on insert) besides the declared ones.</summary>
     IDataTable Table(string name);
-    /// <summary>Runs work in one transaction: the IPluginData handed to work writes inside it; the host commits when
-    /// work returns and rolls back when it throws. Returns work's value.</summary>
+    /// <summary>Runs work in one transaction: the IPluginData handed to work reads and writes inside it; the host commits
+    /// when work returns and rolls back when it throws. Concurrent transactions must not interleave their writes (the shop
+    /// takes a write lock by updating its "__lock" sequences row first). Returns work's value.</summary>
     Task<T> InTransactionAsync<T>(Func<IPluginData, Task<T>> work, CancellationToken ct = default);
 }
 
-/// <summary>One table; the host implements it. Values in dictionaries are string, long/int, bool, DateTime, double or null.</summary>
+/// <summary>One table; the host implements it. Values in dictionaries and filters are string, long/int, bool, DateTime (UTC)
+/// or null; Json columns are written as JSON text.</summary>
 public interface IDataTable
 {
     /// <summary>The rows matching the query, in its order and page.</summary>
@@ -48,6 +50,7 @@ public interface IDataTable
 /// <summary>Comparison of a filter. Greater, Less and NotEqual are older names of Gt, Lt and Ne.</summary>
 public enum DataOp
 {
+    /// <summary>Equal; a null value means the column is null.</summary>
     Eq,
     Ne,
     Gt,
@@ -56,7 +59,7 @@ public enum DataOp
     Lte,
     /// <summary>Text contains the value, case-insensitively.</summary>
     Contains,
-    /// <summary>The value is a collection; the column equals one of its items.</summary>
+    /// <summary>The value is a collection; the column equals one of its items (an empty collection matches nothing).</summary>
     In,
     /// <summary>The column is null (or an empty text); the value is ignored.</summary>
     IsNull,
