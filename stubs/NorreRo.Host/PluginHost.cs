@@ -18,6 +18,9 @@ public sealed class HostOptions
     public string AdminPassword { get; set; } = "";
     /// <summary>Key for the REST API and the operations (header X-Api-Key or Authorization: Bearer); random when empty.</summary>
     public string ApiKey { get; set; } = "";
+    /// <summary>Further API keys by caller name, each with the access it grants (Read, Write, Orders); ApiKey grants all.
+    /// Only a key with all of them may call the operations.</summary>
+    public Dictionary<string, ApiKeyOptions> ApiKeys { get; set; } = new();
     /// <summary>Folder for settings, outbox, files and media; relative to the host's project folder.</summary>
     public string DataFolder { get; set; } = "";
     public string Locale { get; set; } = "de";
@@ -25,6 +28,13 @@ public sealed class HostOptions
     public string MailFrom { get; set; } = "shop@localhost";
     /// <summary>Start the plug-in's recurring jobs on their interval.</summary>
     public bool RunJobs { get; set; } = true;
+}
+
+/// <summary>A named API key and the access scopes it holds (Host:ApiKeys:&lt;name&gt;:Key, …:Access:0=Read).</summary>
+public sealed class ApiKeyOptions
+{
+    public string Key { get; set; } = "";
+    public ApiAccess[] Access { get; set; } = [];
 }
 
 /// <summary>The running host: the plug-in's registrations and the services behind every context.</summary>
@@ -111,6 +121,7 @@ public sealed class PluginHost
         }
         var host = new PluginHost(plugin, options, log);
         host.InstallAsync().GetAwaiter().GetResult();
+        Payments.PaymentsStandIn.Use(app, options.Address);   // Stripe and PayPal stand-in when Payments:StandIn (default on)
         var web = new WebFront(host);
         ((IApplicationBuilder)app).Run(web.DispatchAsync);
         if (options.RunJobs)

@@ -11,7 +11,7 @@ using NorreRo.Plugin;
 
 namespace NorreRo.Host;
 
-public sealed class WebFront(PluginHost host)
+public sealed partial class WebFront(PluginHost host)
 {
     const string AfCookie = "nr_af", AfField = "__af", FlashCookie = "nr_flash", AdminCookie = "nr_admin";
     readonly ConcurrentDictionary<string, bool> _adminSessions = new();
@@ -509,7 +509,8 @@ public sealed class WebFront(PluginHost host)
         var rest = c.Path[root.Length..];
         var key = c.Request.Header("X-Api-Key")
                   ?? (c.Request.Header("Authorization") is { } auth && auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : null);
-        if (key is null || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(host.Options.ApiKey)))
+        var caller = key is null ? null : ApiCaller(key);
+        if (caller is null)
         {
             await WriteAsync(c, PluginResult.Json(new JsonObject { ["error"] = "missing or wrong API key" }, 401), admin: false);
             return;
@@ -526,6 +527,11 @@ public sealed class WebFront(PluginHost host)
                     ["destructive"] = o.Spec.Destructive, ["undo"] = o.Spec.Undo, ["writes"] = o.Spec.Writes, ["system"] = o.Spec.System,
                 }).ToArray());
                 await WriteAsync(c, PluginResult.Json(list), admin: false);
+                return;
+            }
+            if (!Enum.GetValues<ApiAccess>().All(caller.Value.Access.Contains))
+            {
+                await WriteAsync(c, PluginResult.Json(new JsonObject { ["error"] = "operations need a key with every access" }, 403), admin: false);
                 return;
             }
             var name = Uri.UnescapeDataString(rest["ops/".Length..]);
@@ -559,12 +565,27 @@ public sealed class WebFront(PluginHost host)
                 if (api.Method != method) continue;
                 var values = Match(api.Path, sub);
                 if (values is null) continue;
-                var result = await api.Handler(Context(c, With(c.Request, values, "api-key")), ct);
+                if (!caller.Value.Access.Contains(api.Options.Access))
+                {
+                    await WriteAsync(c, PluginResult.Json(new JsonObject { ["error"] = $"this key lacks {api.Options.Access} access" }, 403), admin: false);
+                    return;
+                }
+                var result = await api.Handler(Context(c, With(c.Request, values, caller.Value.Name)), ct);
                 await WriteAsync(c, result, admin: false);
                 return;
             }
         }
         await WriteAsync(c, PluginResult.Json(new JsonObject { ["error"] = "no such API route" }, 404), admin: false);
+    }
+
+    /// <summary>Who a key belongs to: the host's ApiKey ("api-key", every access) or a named key of ApiKeys with its access.</summary>
+    (string Name, ApiAccess[] Access)? ApiCaller(string key)
+    {
+        static bool Same(string a, string b) => CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(a), Encoding.UTF8.GetBytes(b));
+        if (Same(key, host.Options.ApiKey)) return ("api-key", Enum.GetValues<ApiAccess>());
+        foreach (var (name, k) in host.Options.ApiKeys)
+            if (k.Key.Length > 0 && Same(key, k.Key)) return (name, k.Access);
+        return null;
     }
 
     // ------------------------------------------------------------ admin
@@ -611,6 +632,7 @@ public sealed class WebFront(PluginHost host)
         if (c.Path == "/admin") { await AdminHomeAsync(c); return; }
         if (c.Path == "/admin/media") { await AdminMediaAsync(c); return; }
         if (c.Path == "/admin/outbox") { await AdminOutboxAsync(c); return; }
+        if (c.Path == "/admin/site") { await AdminSiteAsync(c); return; }
         var root = $"/admin/p/{host.PluginName}";
         if (c.Path == root) { c.Http.Response.Redirect(root + "/" + (R.Sections.FirstOrDefault()?.Pages.FirstOrDefault()?.Path ?? "_settings")); return; }
         if (c.Path.StartsWith(root + "/", StringComparison.Ordinal))
@@ -637,7 +659,7 @@ public sealed class WebFront(PluginHost host)
         var ct = c.Http.RequestAborted;
         var root = $"/admin/p/{host.PluginName}/";
         var sb = new StringBuilder("<!doctype html>\n<html><head><meta charset=\"utf-8\"><title>").Append(E(title)).Append(" – Admin</title></head><body>")
-            .Append("<p><a href=\"/admin\">Admin</a> · <a href=\"/admin/media\">Media</a> · <a href=\"/admin/outbox\">Outbox</a> · <a href=\"/\">Site</a>")
+            .Append("<p><a href=\"/admin\">Admin</a> · <a href=\"/admin/site\">Pages and blocks</a> · <a href=\"/admin/media\">Media</a> · <a href=\"/admin/outbox\">Outbox</a> · <a href=\"/\">Site</a>")
             .Append(" · <a href=\"/admin/logout\">Sign out</a></p><table><tr><td style=\"vertical-align:top;padding-right:2em\">");
         foreach (var s in R.Sections.OrderBy(s => s.Order))
         {
