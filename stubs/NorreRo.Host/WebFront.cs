@@ -507,9 +507,10 @@ public sealed partial class WebFront(PluginHost host)
     {
         var root = $"/api/plugin/{host.PluginName}/";
         var rest = c.Path[root.Length..];
-        var key = c.Request.Header("X-Api-Key")
-                  ?? (c.Request.Header("Authorization") is { } auth && auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : null);
-        var caller = key is null ? null : ApiCaller(key);
+        var auth = c.Request.Header("Authorization");
+        var key = c.Request.Header("X-Api-Key") is { Length: > 0 } k ? k
+            : auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : "";
+        var caller = key.Length == 0 ? null : ApiCaller(key);
         if (caller is null)
         {
             await WriteAsync(c, PluginResult.Json(new JsonObject { ["error"] = "missing or wrong API key" }, 401), admin: false);
