@@ -3,6 +3,7 @@
 # App_Data/ on first start), fastcgi-mono-server4 (Mono's ASP.NET) and nginx, all on 127.0.0.1.
 #   ./start.sh          start (or report the running site) and print its address
 #   ./start.sh stop     stop all three
+#   ./start.sh reset    stop, and drop the data (database, visit counter): the next start loads the sample data afresh
 # Settings: SHOP_PORT (HTTP port, default 8090). The database port is the one in Web.config's ConnectionString.
 # Runtime data (database, logs, nginx config) goes to .run/ in this folder.
 set -euo pipefail
@@ -32,6 +33,7 @@ stop() {
 }
 
 if [ "${1:-}" = stop ]; then stop; exit 0; fi
+if [ "${1:-}" = reset ]; then stop; rm -rf "$RUN" "$PGDATA" "$DIR/xmlCount.xml"; echo "shop data dropped"; exit 0; fi
 
 mkdir -p "$RUN" "$DIR/pic"
 [ -f "$DIR/bin/shop.dll" ] || dotnet build "$DIR/shop.csproj" -nologo -v q
@@ -60,9 +62,11 @@ fi
 # 3. Mono's ASP.NET as a FastCGI server
 if ! alive "$RUN/fastcgi.pid"; then
   rm -f "$RUN/fastcgi.sock"
-  (cd "$DIR" && MONO_IOMAP=all LANG=C.UTF-8 nohup fastcgi-mono-server4 /applications=/:"$DIR"/ \
+  cd "$DIR"
+  MONO_IOMAP=all LANG=C.UTF-8 nohup fastcgi-mono-server4 /applications=/:"$DIR"/ \
     /socket=unix:"$RUN/fastcgi.sock" /logfile="$RUN/fastcgi.log" /loglevels=Standard \
-    >"$RUN/fastcgi.out" 2>&1 </dev/null & echo $! >"$RUN/fastcgi.pid")
+    >"$RUN/fastcgi.out" 2>&1 </dev/null &
+  echo $! >"$RUN/fastcgi.pid"
 fi
 
 # 4. nginx in front of it
@@ -102,7 +106,7 @@ fi
 
 # 5. wait for the first page (Mono compiles the pages on first use)
 for _ in $(seq 1 120); do
-  code="$(curl -s -o /dev/null -w '%{http_code}' "$ADDR" || true)"
+  code="$(curl -s -m 60 -o /dev/null -w '%{http_code}' "$ADDR" || true)"
   [ "$code" = 200 ] && break
   sleep 1
 done

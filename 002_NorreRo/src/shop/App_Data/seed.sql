@@ -6,7 +6,8 @@ INSERT INTO Product (PName, BClassNmae, PPrice, PMemberPrice, PStock, PClick, PD
   ('红楼梦', '小说', 59.00, 50, 20, 8, '中国古典小说。', '作者：曹雪芹', '人民文学出版社', '平装', '1996年'),
   ('Nokia 3310 手机', '手机', 299.00, 280, 15, 30, '经典手机，待机时间长。', '颜色：蓝色', '电池：900mAh', '', ''),
   ('Canon 相机 EOS', '相机', 4599.00, 4399, 5, 21, '单反相机。', '像素：2400万', '', '', ''),
-  ('Kodak 相机 胶片', '相机', 199.00, 180, 0, 3, '已售完。', '', '', '', '');
+  ('Kodak 相机 胶片', '相机', 199.00, 180, 0, 3, '已售完。', '', '', '', ''),
+  ('旧款样品', NULL, 10.00, 9, 3, 0, '不再销售的样品。', '', '', '', '');
 INSERT INTO Product (PName, BClassNmae, PPrice, PMemberPrice, PStock, PClick, PDetail)
   SELECT 'C# 编程 第' || i || '版', '计算机', 60 + i, 50 + i, 10, i, 'C# 入门教程。' FROM generate_series(1, 11) AS i;
 INSERT INTO News (NewsTitle, NewsType, NewsContent) VALUES
