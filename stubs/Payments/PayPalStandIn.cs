@@ -16,7 +16,9 @@ public sealed class PayPalStandIn(Func<string, string> pageUrl)
     readonly object _lock = new();
     readonly Idempotency _idem = new();
     readonly Dictionary<string, string> _secrets = [];                 // client id -> secret, as first sent
-    readonly Dictionary<string, (string ClientId, DateTimeOffset Expires)> _tokens = [];
+    // Tokens stay valid for their life in the whole process, as the plug-in caches them process-wide
+    // (a second host in the same process, as in the tests, meets the same PayPal).
+    static readonly Dictionary<string, (string ClientId, DateTimeOffset Expires)> _tokens = [];
     readonly Dictionary<string, JsonObject> _orders = [], _captures = [], _refunds = [], _webhooks = [];
     readonly RSA _signer = RSA.Create(2048);                            // signs the webhooks it sends
 
@@ -36,6 +38,7 @@ public sealed class PayPalStandIn(Func<string, string> pageUrl)
     {
         var apiBase = call.Base;
         var seg = call.Path.Trim('/').Split('/');
+        lock (_tokens)
         lock (_lock)
         {
             if (seg is ["v1", "oauth2", "token"] && call.Method == "POST") return Token(call);
@@ -216,6 +219,9 @@ public sealed class PayPalStandIn(Func<string, string> pageUrl)
         };
         _refunds[id] = refund;
         capture["status"] = done + amount == captured ? "REFUNDED" : "PARTIALLY_REFUNDED";
+        // The order shows its capture as it now stands.
+        if (_orders.GetValueOrDefault((string?)capture["supplementary_data"]?["related_ids"]?["order_id"] ?? "")?["purchase_units"]?[0]?["payments"]?["captures"] is JsonArray shown)
+            shown[0] = capture.DeepClone();
         var answer = (JsonObject)refund.DeepClone();
         answer.Remove("capture_id");
         return new(201, answer);

@@ -3,7 +3,8 @@
 // "NorreRo.Plugin.Shop.StripeHandler" and "...PayPalHandler") at StripeStandIn and PayPalStandIn, and serves
 // the services' hosted payment page at /payments/stand-in/{id}: a plain page that takes no payment and links
 // back to the shop's cancel address. PayPal approval links must be https, so the page is also served over
-// https on Payments:HttpsPort (default 5443, 0 picks a free port) with a self-signed certificate made at start.
+// https on Payments:HttpsPort (default 0: a free port, shown in the start log) with a self-signed certificate
+// made at start.
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
@@ -45,16 +46,19 @@ public sealed class PaymentsStandIn
     {
         if (!app.Configuration.GetValue("Payments:StandIn", true)) return null;
         var standIn = new PaymentsStandIn(app);
-        AppContext.SetData("NorreRo.Plugin.Shop.StripeHandler", (Func<HttpMessageHandler>)(() => new StandInHandler(standIn.Stripe.Serve)));
-        AppContext.SetData("NorreRo.Plugin.Shop.PayPalHandler", (Func<HttpMessageHandler>)(() => new StandInHandler(standIn.PayPal.Serve)));
+        // The seams are process-wide; each call goes to the stand-in of the host whose request (or job) makes it.
+        _last = Current.Value = standIn;
+        AppContext.SetData("NorreRo.Plugin.Shop.StripeHandler", (Func<HttpMessageHandler>)(() => new StandInHandler(Serving.Stripe.Serve)));
+        AppContext.SetData("NorreRo.Plugin.Shop.PayPalHandler", (Func<HttpMessageHandler>)(() => new StandInHandler(Serving.PayPal.Serve)));
         var kestrel = app.Services.GetService<IOptions<KestrelServerOptions>>()?.Value;
         if (kestrel is not null)
         {
             var cert = SelfSigned(address);
-            kestrel.Listen(IPAddress.Parse(address), app.Configuration.GetValue("Payments:HttpsPort", 5443), l => l.UseHttps(cert));
+            kestrel.Listen(IPAddress.Parse(address), app.Configuration.GetValue("Payments:HttpsPort", 0), l => l.UseHttps(cert));
         }
         app.Use(async (http, next) =>
         {
+            Current.Value = standIn;
             if (http.Request.Path.StartsWithSegments(PagePath, out var rest) && HttpMethods.IsGet(http.Request.Method))
                 await standIn.PageAsync(http, rest.Value?.Trim('/') ?? "");
             else await next(http);
@@ -62,6 +66,10 @@ public sealed class PaymentsStandIn
         ((IApplicationBuilder)app).Properties["payments"] = standIn;
         return standIn;
     }
+
+    static readonly AsyncLocal<PaymentsStandIn?> Current = new();
+    static PaymentsStandIn? _last;
+    static PaymentsStandIn Serving => Current.Value ?? _last!;
 
     /// <summary>The stand-in plugged into an application by Use, or null.</summary>
     public static PaymentsStandIn? Of(WebApplication app) => ((IApplicationBuilder)app).Properties.TryGetValue("payments", out var p) ? p as PaymentsStandIn : null;

@@ -15,6 +15,7 @@ public sealed class ShopHostFixture : IAsyncLifetime
     public string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "norrero-host-" + Guid.NewGuid().ToString("N"));
     public Uri Base { get; private set; } = null!;
     public PluginHost Host => PluginHost.Of(_app!);
+    public WebApplication App => _app!;
 
     public async Task InitializeAsync()
     {
