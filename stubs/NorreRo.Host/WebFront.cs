@@ -213,7 +213,9 @@ public sealed partial class WebFront(PluginHost host)
         switch (r.Kind)
         {
             case PluginResultKind.AdminPage:
-                await AdminShellAsync(c, r.Title ?? "", UiRender.Html(r.Ui, Context(c).Antiforgery), page, r.StatusCode);
+                // A tree that starts with its own page head shows the title there.
+                var head = r.Ui is UiPageHead || r.Ui is UiStack { Children: [UiPageHead, ..] };
+                await AdminShellAsync(c, r.Title ?? "", UiRender.Html(r.Ui, Context(c).Antiforgery), page, r.StatusCode, heading: !head);
                 break;
             case PluginResultKind.Page:
                 await ShellAsync(c, r.Title ?? "", r.Body ?? "", r.StatusCode, r.Description, r.Meta);
@@ -543,7 +545,15 @@ public sealed partial class WebFront(PluginHost host)
             }
             if (!c.Request.IsPost) { await WriteAsync(c, PluginResult.Json(new JsonObject { ["error"] = "POST the JSON arguments" }, 405), admin: false); return; }
             var args = c.Request.Json() ?? new JsonObject();
-            var result = await op.Handler(Context(c, With(c.Request, new Dictionary<string, string>(), "api")), args, ct);
+            JsonNode? result;
+            try { result = await op.Handler(Context(c, With(c.Request, new Dictionary<string, string>(), "api")), args, ct); }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                // An operation throws on arguments it cannot take (not an object and the like): the caller gets the reason.
+                host.Log($"operation {name} failed: {e}");
+                await WriteAsync(c, PluginResult.Json(new JsonObject { ["operation"] = name, ["error"] = e.Message }, 400), admin: false);
+                return;
+            }
             await WriteAsync(c, PluginResult.Json(new JsonObject { ["operation"] = name, ["result"] = result?.DeepClone() }), admin: false);
             return;
         }
@@ -654,7 +664,7 @@ public sealed partial class WebFront(PluginHost host)
     }
 
     /// <summary>The admin shell: the host's links, the plug-in's sections with badge and links, the page's tabs, a flash message.</summary>
-    async Task AdminShellAsync(Call c, string title, string body, AdminPageReg? page, int status)
+    async Task AdminShellAsync(Call c, string title, string body, AdminPageReg? page, int status, bool heading = true)
     {
         var ctx = Context(c, admin: true);
         var ct = c.Http.RequestAborted;
@@ -686,7 +696,8 @@ public sealed partial class WebFront(PluginHost host)
             sb.Append("</p>");
         }
         if (TakeFlash(c, out var error) is { } flash) sb.Append("<p><b>").Append(error ? "Error: " : "").Append(E(flash)).Append("</b></p>");
-        sb.Append("<h1>").Append(E(title)).Append("</h1>").Append(body).Append("</td></tr></table>").Append(UiRender.Script).Append("</body></html>");
+        if (heading) sb.Append("<h1>").Append(E(title)).Append("</h1>");
+        sb.Append(body).Append("</td></tr></table>").Append(UiRender.Script).Append("</body></html>");
         c.Http.Response.StatusCode = status;
         c.Http.Response.ContentType = "text/html; charset=utf-8";
         await c.Http.Response.WriteAsync(sb.ToString());
