@@ -119,7 +119,10 @@ public sealed class PaymentsStandIn
             status = (string?)o["status"] ?? "";
             back = (string?)o["payment_source"]?["paypal"]?["experience_context"]?["cancel_url"] ?? "";
             foreach (var it in (pu?["items"] as JsonArray ?? []).OfType<JsonObject>())
-                lines.Add(((string?)it["name"] ?? "", (string?)it["quantity"] ?? "", $"{it["unit_amount"]?["value"]} {it["unit_amount"]?["currency_code"]}"));
+                lines.Add(((string?)it["name"] ?? "", (string?)it["quantity"] ?? "",
+                    (decimal.TryParse((string?)it["unit_amount"]?["value"], NumberStyles.Number, CultureInfo.InvariantCulture, out var unit)
+                     && int.TryParse((string?)it["quantity"], out var qty) ? (unit * qty).ToString("0.00", CultureInfo.InvariantCulture) : "?")
+                    + " " + it["unit_amount"]?["currency_code"]));
             if (pu?["amount"]?["breakdown"]?["shipping"] is { } ship) lines.Add(("Shipping", "", $"{ship["value"]} {ship["currency_code"]}"));
         }
         else
