@@ -97,7 +97,7 @@ public sealed class PayPalStandIn(Func<string, string> pageUrl)
         if (id.Length == 0 || secret.Length == 0 || (_secrets.TryGetValue(id, out var known) && known != secret))
             return new(401, new JsonObject { ["error"] = "invalid_client", ["error_description"] = "Client Authentication failed" });
         _secrets[id] = secret;
-        var token = "A21AA" + Ids.Stripe("x", 60)[2..];
+        var token = "A21AA" + Ids.Chars(60);
         const long life = 32400;
         _tokens[token] = (id, DateTimeOffset.UtcNow.AddSeconds(life));
         return ApiAnswer.Ok(new JsonObject
@@ -318,7 +318,7 @@ public sealed class PayPalStandIn(Func<string, string> pageUrl)
     /// <summary>An event as PayPal sends it, as JSON text.</summary>
     public static string Event(string type, JsonObject resource) => new JsonObject
     {
-        ["id"] = "WH-" + Ids.PayPal(17), ["event_version"] = "1.0", ["create_time"] = Stamp, ["resource_type"] = "capture",
+        ["id"] = "WH-" + Ids.PayPal(17), ["event_version"] = "1.0", ["create_time"] = Stamp, ["resource_type"] = type.StartsWith("CHECKOUT.", StringComparison.Ordinal) ? "checkout-order" : "capture",
         ["event_type"] = type, ["summary"] = type, ["resource"] = resource.DeepClone(),
     }.ToJsonString();
 }

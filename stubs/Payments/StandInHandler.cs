@@ -48,6 +48,7 @@ internal static class Ids
     const string Upper = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 
     public static string Stripe(string prefix, int length = 24) => prefix + "_" + RandomNumberGenerator.GetString(Alnum, length);
+    public static string Chars(int length) => RandomNumberGenerator.GetString(Alnum, length);
     public static string PayPal(int length = 17) => RandomNumberGenerator.GetString(Upper, length);
 }
 

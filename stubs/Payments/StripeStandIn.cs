@@ -222,7 +222,7 @@ public sealed class StripeStandIn(Func<string, string> pageUrl)
         };
         _endpoints[id] = endpoint;
         var answer = (JsonObject)endpoint.DeepClone();
-        answer["secret"] = "whsec_" + Ids.Stripe("x", 32)[2..];   // only the answer to the creation carries the secret
+        answer["secret"] = "whsec_" + Ids.Chars(32);   // only the answer to the creation carries the secret
         return ApiAnswer.Ok(answer);
     }
 
