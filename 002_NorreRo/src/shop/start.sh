@@ -8,6 +8,7 @@
 # Runtime data (database, logs, nginx config) goes to .run/ in this folder.
 set -euo pipefail
 DIR="$(cd "$(dirname "$0")" && pwd)"
+cd /   # every path below is absolute; postgres may not be allowed into the caller's folder
 RUN="$DIR/.run"
 PORT="${SHOP_PORT:-8090}"
 DBPORT="$(sed -n 's/.*ConnectionString.*Port=\([0-9]*\).*/\1/p' "$DIR/Web.config")"
