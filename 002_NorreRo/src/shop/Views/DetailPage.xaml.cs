@@ -112,7 +112,7 @@ namespace Shop.Views
             var lst = Models.General.GetCollectionResponse<BrilaRiaViewModel>(new BrilaRiaViewModel { WireTypeId = Models.General.WireTypeId }, "BrilaRia/getproducts");
             foreach (var phone in lst)
             {
-                if (Models.General.LstbrilaRiaViewModels.Count != lst.Count)
+                if (!Models.General.LstbrilaRiaViewModels.Any(o => o.ProductId == phone.ProductId))
                 {
                     Models.General.LstbrilaRiaViewModels.Add(phone);
                 }
