@@ -65,7 +65,7 @@ if ! alive "$RUN/fastcgi.pid"; then
   rm -f "$RUN/fastcgi.sock"
   cd "$DIR"
   MONO_IOMAP=all LANG=C.UTF-8 nohup fastcgi-mono-server4 /applications=/:"$DIR"/ \
-    /socket=unix:"$RUN/fastcgi.sock" /logfile="$RUN/fastcgi.log" /loglevels=Standard \
+    /socket=unix /filename="$RUN/fastcgi.sock" /logfile="$RUN/fastcgi.log" /loglevels=Standard \
     >"$RUN/fastcgi.out" 2>&1 </dev/null &
   echo $! >"$RUN/fastcgi.pid"
 fi
