@@ -289,4 +289,22 @@ public sealed class StorefrontTests(ShopHostFixture host) : IClassFixture<ShopHo
         Assert.Contains("2 × Eierbecher Huhn  –  9,00 €", mail);
         Assert.Matches("/shop/cart\\?restore=[0-9a-f]{48}", mail);
     }
+    [Fact]
+    public async Task HostShowsTheBlocksMenuElementsLinkTargetsTemplatePartsAndPageRoles()
+    {
+        var admin = await Visitor.AdminAsync(host);
+        await admin.CategoryAsync("Untersetzer", "untersetzer");
+        await admin.ProductAsync("Korkuntersetzer", "korkuntersetzer", "3,00", "untersetzer", "tags=kork");
+        var site = await admin.GetAsync("/admin/site?block=shop_products&f_source=category&f_category=untersetzer&f_heading=Neu+im+Shop");
+        Assert.Contains("Neu im Shop", site);
+        Assert.Contains("href=\"/shop/korkuntersetzer\"", site);
+        Assert.Contains("<option value=\"untersetzer\">Untersetzer</option>", site);
+        Assert.Contains("/shop/categories/untersetzer</small>", site);
+        Assert.Contains("catalog.grid_html (html)", site);
+        Assert.Contains("(catalog)</summary>", site);
+        var shell = await new Visitor(host).GetAsync("/shop/categories/untersetzer");
+        Assert.Contains("href=\"/shop/cart\"", shell);
+        Assert.Contains("href=\"/shop/widerrufen\"", shell);
+        Assert.Contains("class=\"shop shop-block shop-slot\"", shell);
+    }
 }
