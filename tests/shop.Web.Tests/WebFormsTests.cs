@@ -359,4 +359,26 @@ public class WebFormsTests(SiteFixture site)
         var stock = await admin.Click(await admin.Get("admin/stock.aspx"), "btnSearch", F("txtSearch", ""));
         Assert.Contains("请输入查询关键字！", stock.Html);
     }
+
+    [Fact]
+    public async Task Admin_pages_send_a_visitor_to_sign_in_and_change_nothing()
+    {
+        var b = site.NewBrowser();
+        var sent = await b.Get("admin/newsDel.aspx?NewsId=2");
+        Assert.Contains("admin/login.aspx", sent.Address.ToString());
+        Assert.Contains("相机八折促销", (await b.Get("default.aspx")).Html);
+    }
+
+    [Fact]
+    public async Task Paging_stays_within_the_first_and_last_page()
+    {
+        var b = site.NewBrowser();
+        var first = await b.Get("productClass.aspx?ClassName=" + Uri.EscapeDataString("计算机"));
+        var before = await b.PostBack(first, "prePage");
+        Assert.Contains("<span id=\"pageNow\">1</span>", before.Html);
+        Assert.Equal(10, Count(before, "pubCart.aspx?ProductId="));
+        var last = await b.PostBack(await b.PostBack(before, "toEnd"), "nextPage");
+        Assert.Contains("<span id=\"pageNow\">2</span>", last.Html);
+        Assert.Equal(1, Count(last, "pubCart.aspx?ProductId="));
+    }
 }
