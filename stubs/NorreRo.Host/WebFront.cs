@@ -383,7 +383,6 @@ public sealed partial class WebFront(PluginHost host)
         var ct = c.Http.RequestAborted;
         var returnUrl = LocalUrl(req.F("returnUrl") is { Length: > 0 } f ? f : req.Q("returnUrl"), "/konto");
         if (req.IsPost && !AntiforgeryOk(c)) { await PlainAsync(c, 400, "The form has expired; please reload the page."); return; }
-        if (req.IsPost && !PostAllowed(c, "/anmelden", 20)) { await PlainAsync(c, 429, "Too many requests"); return; }
 
         if (c.Path == "/anmelden" && string.Equals(req.Q("handler"), "Logout", StringComparison.OrdinalIgnoreCase))
         {
@@ -611,7 +610,6 @@ public sealed partial class WebFront(PluginHost host)
             if (req.IsPost)
             {
                 if (!AntiforgeryOk(c)) { await PlainAsync(c, 400, "The form has expired; please reload the page."); return; }
-                if (!PostAllowed(c, "/admin/login", 10)) { await PlainAsync(c, 429, "Too many requests"); return; }
                 if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(req.F("password")), Encoding.UTF8.GetBytes(host.Options.AdminPassword)))
                 {
                     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
