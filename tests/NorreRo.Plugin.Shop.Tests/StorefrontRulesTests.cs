@@ -164,6 +164,33 @@ public sealed class StorefrontRulesTests(ShopHostFixture host) : IClassFixture<S
         Assert.Contains("order=" + kept, picker);
         Assert.DoesNotContain("order=" + Visitor.Number(cancelled), picker);
     }
+
+    [Fact]
+    public async Task DownloadsStopAtTheLimitAndNeedTheOrdersKey()
+    {
+        var admin = await Visitor.AdminAsync(host);
+        await admin.BankAsync();
+        await admin.SettingsAsync("downloads.limit=2");
+        await admin.CategoryAsync("Dateien", "dateien");
+        var plan = await admin.ProductAsync("Bauplan", "bauplan", "4,00", "dateien", "kind=digital");
+        var upload = new MultipartFormDataContent
+        {
+            { new StringContent(ShopHostFixture.Antiforgery(await admin.GetAsync("/admin/p/shop/products/" + plan))), "__af" },
+            { new StringContent("upload-file"), "action" },
+            { new ByteArrayContent("Plan"u8.ToArray()), "file", "plan.txt" },
+        };
+        await admin.Http.PostAsync("/admin/p/shop/products/" + plan, upload);
+        var shop = new Visitor(host);
+        await shop.AddAsync(plan);
+        var url = (await shop.CheckoutAsync("plan@example.test")).Replace("&new=1", "");
+        Assert.DoesNotContain("/shop/download/", await shop.GetAsync(url));
+        await admin.PostAsync($"/admin/p/shop/orders/{await admin.OrderIdAsync(Visitor.Number(url))}", "action=paid");
+        var download = Regex.Match(await shop.GetAsync(url), "href=\"(/shop/download/[^\"]+)\"").Groups[1].Value.Replace("&amp;", "&");
+        Assert.Equal(HttpStatusCode.NotFound, (await new Visitor(host).Http.GetAsync(download.Split('?')[0])).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await shop.Http.GetAsync(download)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await shop.Http.GetAsync(download)).StatusCode);
+        Assert.Equal(HttpStatusCode.Gone, (await shop.Http.GetAsync(download)).StatusCode);
+    }
 }
 
 /// <summary>Order numbers on a host of their own, so the counter starts where the setting says.</summary>

@@ -287,7 +287,11 @@ public sealed class StorefrontTests(ShopHostFixture host) : IClassFixture<ShopHo
         var mail = Assert.Single(Outbox.Of(host, "shop.cart.reminder"));
         Assert.Contains("To: erinnern@example.test", mail);
         Assert.Contains("2 × Eierbecher Huhn  –  9,00 €", mail);
-        Assert.Matches("/shop/cart\\?restore=[0-9a-f]{48}", mail);
+        var restore = Regex.Match(mail, "/shop/cart\\?restore=[0-9a-f]{48}").Value;
+        var other = new Visitor(host);
+        var opened = await other.Http.GetAsync(restore);
+        var page = opened.Headers.Location is { } to ? await other.GetAsync(to.ToString()) : await Visitor.TextOf(opened);
+        Assert.Contains($"name=\"q:{cup}:0\" value=\"2\"", page);
     }
     [Fact]
     public async Task HostShowsTheBlocksMenuElementsLinkTargetsTemplatePartsAndPageRoles()
