@@ -10,7 +10,7 @@ namespace ShopService
         {
             var builder = WebApplication.CreateBuilder(args);
             if (builder.Configuration["urls"] == null)
-                builder.WebHost.UseUrls("http://127.0.0.1:5080");
+                builder.WebHost.UseUrls("http://127.0.0.1:5085");
             builder.Logging.ClearProviders();
             builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 
