@@ -54,6 +54,18 @@ public sealed class Visitor
         return long.Parse(Regex.Match(r.Headers.Location!.ToString(), @"/products/(\d+)$").Groups[1].Value);
     }
 
+    /// <summary>Admin: a file for a digital product, uploaded under "Dateien".</summary>
+    public async Task UploadAsync(long product, string name, byte[] bytes)
+    {
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(_jar.GetCookies(Http.BaseAddress!)["nr_af"]!.Value), "__af" },
+            { new StringContent("upload-file"), "action" },
+            { new ByteArrayContent(bytes), "file", name },
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await Http.PostAsync("/admin/p/shop/products/" + product, form)).StatusCode);
+    }
+
     /// <summary>Admin: a coupon (kind percent, fixed or shipping) with optional extra fields.</summary>
     public async Task CouponAsync(string code, string kind, string value, params string[] more) =>
         Assert.Equal(HttpStatusCode.Redirect, (await PostAsync("/admin/p/shop/coupons/0",

@@ -173,13 +173,7 @@ public sealed class StorefrontRulesTests(ShopHostFixture host) : IClassFixture<S
         await admin.SettingsAsync("downloads.limit=2");
         await admin.CategoryAsync("Dateien", "dateien");
         var plan = await admin.ProductAsync("Bauplan", "bauplan", "4,00", "dateien", "kind=digital");
-        var upload = new MultipartFormDataContent
-        {
-            { new StringContent(ShopHostFixture.Antiforgery(await admin.GetAsync("/admin/p/shop/products/" + plan))), "__af" },
-            { new StringContent("upload-file"), "action" },
-            { new ByteArrayContent("Plan"u8.ToArray()), "file", "plan.txt" },
-        };
-        await admin.Http.PostAsync("/admin/p/shop/products/" + plan, upload);
+        await admin.UploadAsync(plan, "plan.txt", "Plan"u8.ToArray());
         var shop = new Visitor(host);
         await shop.AddAsync(plan);
         var url = (await shop.CheckoutAsync("plan@example.test")).Replace("&new=1", "");

@@ -147,13 +147,7 @@ public sealed class StorefrontTests(ShopHostFixture host) : IClassFixture<ShopHo
         await admin.BankAsync();
         await admin.CategoryAsync("Bücher", "buecher");
         var book = await admin.ProductAsync("Glasurbuch", "glasurbuch", "19,99", "buecher", "kind=digital", "tax=7");
-        var upload = new MultipartFormDataContent
-        {
-            { new StringContent((await admin.GetAsync("/admin/p/shop/products/" + book)) is var p ? ShopHostFixture.Antiforgery(p) : ""), "__af" },
-            { new StringContent("upload-file"), "action" },
-            { new ByteArrayContent("Glasuren von A bis Z"u8.ToArray()), "file", "glasuren.txt" },
-        };
-        Assert.Equal(HttpStatusCode.Redirect, (await admin.Http.PostAsync("/admin/p/shop/products/" + book, upload)).StatusCode);
+        await admin.UploadAsync(book, "glasuren.txt", "Glasuren von A bis Z"u8.ToArray());
         var shop = new Visitor(host);
         await shop.AddAsync(book);
         var url = await shop.CheckoutAsync("buch@example.test");
