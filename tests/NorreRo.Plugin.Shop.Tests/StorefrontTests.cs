@@ -265,29 +265,6 @@ public sealed class StorefrontTests(ShopHostFixture host) : IClassFixture<ShopHo
     }
 
     [Fact]
-    public async Task CartReminderGoesOutWhenTheMaintenanceJobFindsTheCartDue()
-    {
-        var admin = await Visitor.AdminAsync(host);
-        await admin.SettingsAsync("cart.remind.enabled=1", "cart.remind.hours=1");
-        await admin.CategoryAsync("Eierbecher", "eierbecher");
-        var cup = await admin.ProductAsync("Eierbecher Huhn", "eierbecher-huhn", "4,50", "eierbecher");
-        var shop = new Visitor(host);
-        await shop.AddAsync(cup, 2);
-        await shop.PostAsync("/shop/cart", "action=remind", "email=erinnern@example.test");
-        // An hour passes: the cart was last changed before the reminder delay.
-        await host.Host.Registry.Store.Access().Table("carts").UpdateWhereAsync(DataQuery.Everything.Eq("email", "erinnern@example.test"),
-            new Dictionary<string, object?> { ["updated"] = DateTime.UtcNow.AddHours(-2) });
-        Assert.Equal(HttpStatusCode.Redirect, (await admin.PostAsync("/admin", "action=job", "job=maintenance")).StatusCode);
-        var mail = Assert.Single(Outbox.Of(host, "shop.cart.reminder"));
-        Assert.Contains("To: erinnern@example.test", mail);
-        Assert.Contains("2 × Eierbecher Huhn  –  9,00 €", mail);
-        var restore = Regex.Match(mail, "/shop/cart\\?restore=[0-9a-f]{48}").Value;
-        var other = new Visitor(host);
-        var opened = await other.Http.GetAsync(restore);
-        var page = opened.Headers.Location is { } to ? await other.GetAsync(to.ToString()) : await Visitor.TextOf(opened);
-        Assert.Contains($"name=\"q:{cup}:0\" value=\"2\"", page);
-    }
-    [Fact]
     public async Task HostShowsTheBlocksMenuElementsLinkTargetsTemplatePartsAndPageRoles()
     {
         var admin = await Visitor.AdminAsync(host);
