@@ -283,7 +283,11 @@ public sealed class UiRender(string antiforgery)
             _sb.Append("</tr></thead><tbody>");
             foreach (var row in t.Rows)
             {
-                _sb.Append("<tr data-search=\"").Append(E((row.Search ?? "").ToLowerInvariant())).Append("\" data-tags=\"").Append(E(row.Tags)).Append("\">");
+                _sb.Append("<tr data-search=\"").Append(E((row.Search ?? "").ToLowerInvariant())).Append("\" data-tags=\"").Append(E(row.Tags)).Append('"');
+                // A filter chosen by the page's address (?status=paid) applies from the start.
+                if (t.Filter?.Selected is { Length: > 0 } sel)
+                    _sb.Append(" data-t=\"").Append(E(sel)).Append('"').Append((" " + row.Tags + " ").Contains(" " + sel + " ") ? "" : " style=\"display:none\"");
+                _sb.Append('>');
                 for (int i = 0; i < row.Cells.Count; i++)
                 {
                     var col = i < t.Columns.Count ? t.Columns[i] : null;
