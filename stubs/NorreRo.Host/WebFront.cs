@@ -190,7 +190,8 @@ public sealed partial class WebFront(PluginHost host)
                 if (o.Antiforgery && !AntiforgeryOk(c)) { await PlainAsync(c, 400, "The form has expired; please reload the page."); return; }
                 if (o.PostsPerMinute > 0 && !PostAllowed(c, route.Pattern, o.PostsPerMinute)) { await PlainAsync(c, 429, "Too many requests"); return; }
             }
-            var result = await route.Handler(Context(c, With(c.Request, values)), c.Http.RequestAborted);
+            // A signed-in admin is the admin on the shop pages too (invoices, order views, inactive products).
+            var result = await route.Handler(Context(c, With(c.Request, values), admin: c.Admin), c.Http.RequestAborted);
             await WriteAsync(c, result, admin: false);
             return;
         }

@@ -153,6 +153,9 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     {
         var (number, page) = await shop.OrderAsync("teekanne", 0, 1, "p13@example.org");
         await Admin.SubmitAsync(page, "action", ("action", "paid"));
+        // The order page's invoice button opens the invoice for the signed-in admin, without the customer's key.
+        Assert.Contains($"href=\"/shop/invoice/{number}?pdf=1\"", await Admin.GetStringAsync(page));
+        Assert.StartsWith("%PDF", await Admin.GetStringAsync($"/shop/invoice/{number}?pdf=1"));
         var r = await Admin.SubmitAsync(page, "notify", ("action", "ship"), ("carrier", "dhl"), ("tracking", "00340434161234567890"));
         Assert.Equal(HttpStatusCode.Redirect, r.Status);
         var detail = Text(await Admin.GetStringAsync(page));
