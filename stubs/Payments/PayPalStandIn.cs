@@ -1,8 +1,8 @@
 // Stands in for PayPal's REST API, for the calls the shop plug-in's PayPalClient, PayPalPayments and
 // ShopConnectionCheck make: the OAuth token, checkout orders (create, read, capture), capture refunds,
 // webhooks (register, list) and webhook signature verification. It keeps what it is sent and answers from
-// that. It takes no payment: an order stays unapproved, and so cannot be captured, until test code calls
-// Approve, as the payer would on PayPal's page.
+// that. It takes no payment: an order stays unapproved, and so cannot be captured, until test code
+// (tests/NorreRo.Plugin.Shop.Tests) approves it, as the payer would on PayPal's page.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,13 +13,13 @@ namespace Payments;
 
 public sealed class PayPalStandIn(Func<string, string> pageUrl)
 {
-    readonly object _lock = new();
+    internal readonly object _lock = new();
     readonly Idempotency _idem = new();
     readonly Dictionary<string, string> _secrets = [];                 // client id -> secret, as first sent
     // Tokens stay valid for their life in the whole process, as the plug-in caches them process-wide
     // (a second host in the same process, as in the tests, meets the same PayPal).
     static readonly Dictionary<string, (string ClientId, DateTimeOffset Expires)> _tokens = [];
-    readonly Dictionary<string, JsonObject> _orders = [], _captures = [], _refunds = [], _webhooks = [];
+    internal readonly Dictionary<string, JsonObject> _orders = [], _captures = [], _refunds = [], _webhooks = [];
     readonly RSA _signer = RSA.Create(2048);                            // signs the webhooks it sends
 
     /// <summary>Cert address put on deliveries; PayPal's verify call, not a download, decides (as the plug-in expects).</summary>
@@ -280,17 +280,6 @@ public sealed class PayPalStandIn(Func<string, string> pageUrl)
     public JsonObject? Peek(string id)
     {
         lock (_lock) return _orders.TryGetValue(id, out var o) ? (JsonObject)o.DeepClone() : null;
-    }
-
-    /// <summary>Test code only: the payer approved the order on PayPal's page, so it can now be captured.</summary>
-    public void Approve(string orderId)
-    {
-        lock (_lock)
-        {
-            var o = _orders.GetValueOrDefault(orderId) ?? throw new InvalidOperationException("no such order " + orderId);
-            if ((string?)o["status"] is not ("CREATED" or "PAYER_ACTION_REQUIRED")) throw new InvalidOperationException("order is " + o["status"]);
-            o["status"] = "APPROVED";
-        }
     }
 
     /// <summary>The capture made for an order, or null (for building a capture webhook in test code).</summary>

@@ -1,7 +1,7 @@
 // Stands in for Stripe's REST API (v1), for the calls the shop plug-in's StripeClient, StripePayments and
 // ShopConnectionCheck make: checkout sessions (create, read, expire), coupons, refunds, payment intents,
 // balance and webhook endpoints. It keeps what it is sent and answers from that. It takes no payment:
-// a session stays open and unpaid until test code calls PaySession, as Stripe's own checkout page would.
+// a session stays open and unpaid until test code (tests/NorreRo.Plugin.Shop.Tests) pays it, as Stripe's own checkout page would.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -12,9 +12,9 @@ namespace Payments;
 
 public sealed class StripeStandIn(Func<string, string> pageUrl)
 {
-    readonly object _lock = new();
+    internal readonly object _lock = new();
     readonly Idempotency _idem = new();
-    readonly Dictionary<string, JsonObject> _sessions = [], _coupons = [], _intents = [], _charges = [], _refunds = [], _endpoints = [];
+    internal readonly Dictionary<string, JsonObject> _sessions = [], _coupons = [], _intents = [], _charges = [], _refunds = [], _endpoints = [];
 
     static ApiAnswer Error(int status, string message, string code = "", string type = "invalid_request_error") =>
         new(status, new JsonObject { ["error"] = new JsonObject { ["type"] = type, ["code"] = code, ["message"] = message } });
@@ -61,7 +61,7 @@ public sealed class StripeStandIn(Func<string, string> pageUrl)
         obj is null ? Error(404, $"No such {kind}: '{id}'", "resource_missing") : ApiAnswer.Ok((JsonObject)obj.DeepClone());
 
     /// <summary>The kept session, turned expired once its expires_at has passed while it was open.</summary>
-    JsonObject? Session(string id)
+    internal JsonObject? Session(string id)
     {
         if (!_sessions.TryGetValue(id, out var s)) return null;
         if ((string?)s["status"] == "open" && (long?)s["expires_at"] is long at && at <= Now) s["status"] = "expired";
@@ -237,39 +237,6 @@ public sealed class StripeStandIn(Func<string, string> pageUrl)
     public JsonObject? Peek(string id)
     {
         lock (_lock) return Session(id)?.DeepClone() as JsonObject;
-    }
-
-    /// <summary>
-    /// Test code only: the shopper paid on Stripe's page. The open session becomes complete and paid, with a
-    /// succeeded payment intent and charge for its total. Returns the checkout.session.completed event Stripe
-    /// would then send, as JSON text.
-    /// </summary>
-    public string PaySession(string sessionId)
-    {
-        lock (_lock)
-        {
-            var s = Session(sessionId) ?? throw new InvalidOperationException("no such session " + sessionId);
-            if ((string?)s["status"] != "open") throw new InvalidOperationException("session is " + s["status"]);
-            var live = (bool)s["livemode"]!;
-            var pi = Ids.Stripe("pi");
-            var ch = Ids.Stripe("ch");
-            _charges[ch] = new JsonObject
-            {
-                ["id"] = ch, ["object"] = "charge", ["amount"] = s["amount_total"]!.DeepClone(), ["amount_refunded"] = 0L,
-                ["refunded"] = false, ["currency"] = s["currency"]!.DeepClone(), ["payment_intent"] = pi, ["paid"] = true,
-                ["status"] = "succeeded", ["livemode"] = live,
-            };
-            _intents[pi] = new JsonObject
-            {
-                ["id"] = pi, ["object"] = "payment_intent", ["amount"] = s["amount_total"]!.DeepClone(),
-                ["currency"] = s["currency"]!.DeepClone(), ["status"] = "succeeded", ["latest_charge"] = ch,
-                ["metadata"] = s["metadata"]!.DeepClone(), ["livemode"] = live,
-            };
-            s["status"] = "complete";
-            s["payment_status"] = "paid";
-            s["payment_intent"] = pi;
-            return Event("checkout.session.completed", s, live);
-        }
     }
 
     /// <summary>An event as Stripe sends it to a webhook endpoint, as JSON text.</summary>
