@@ -28,6 +28,8 @@ public sealed class HostOptions
     public string MailFrom { get; set; } = "shop@localhost";
     /// <summary>Start the plug-in's recurring jobs on their interval.</summary>
     public bool RunJobs { get; set; } = true;
+    /// <summary>Label of the stand-in add-on's payment method (see PaymentAddOn); empty: no add-on answers.</summary>
+    public string PaymentAddOn { get; set; } = "";
 }
 
 /// <summary>A named API key and the access scopes it holds (Host:ApiKeys:&lt;name&gt;:Key, …:Access:0=Read).</summary>
@@ -57,6 +59,7 @@ public sealed class PluginHost
         PluginName = plugin.GetType().Name.Replace("Plugin", "").ToLowerInvariant();
         Directory.CreateDirectory(options.DataFolder);
         plugin.Configure(Registry);
+        PaymentAddOn.Register(this);
         Settings = new HostSettings(this);
         Mail = new HostMail(this);
         Files = new HostFiles(this);

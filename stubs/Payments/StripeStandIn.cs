@@ -79,7 +79,7 @@ public sealed class StripeStandIn(Func<string, string> pageUrl)
             ["id"] = id, ["object"] = "coupon", ["amount_off"] = off, ["currency"] = f("currency").ToLowerInvariant(),
             ["duration"] = f("duration").Length > 0 ? f("duration") : "once", ["name"] = f("name"),
             ["max_redemptions"] = long.TryParse(f("max_redemptions"), out var max) ? max : null,
-            ["times_redeemed"] = 0, ["valid"] = true, ["livemode"] = live, ["created"] = Now,
+            ["times_redeemed"] = 0L, ["valid"] = true, ["livemode"] = live, ["created"] = Now,
             ["metadata"] = Bracketed(form, "metadata"),
         };
         _coupons[id] = coupon;

@@ -81,9 +81,8 @@ public sealed class OperationTests(ShopHostFixture host) : IClassFixture<ShopHos
     public async Task OrderOperationsAndAnExternalPaymentNotice()
     {
         var ops = host.Api();
-        // Another plug-in offers a payment method and later reports the payment on the bus.
-        host.Host.Registry.On("shop.payment.methods", (_, _, _) => Task.FromResult<JsonNode?>(new JsonObject { ["id"] = "giro", ["label"] = "Giro" }));
-        host.Host.Registry.On("shop.payment.start", (_, start, _) => Task.FromResult<JsonNode?>(new JsonObject { ["redirect"] = start!["return_url"]!.GetValue<string>() }));
+        // Another plug-in (the host's stand-in add-on, setting Host:PaymentAddOn) offers a payment method and later reports the payment on the bus.
+        host.Host.Options.PaymentAddOn = "Giro";
         var shopper = new Visitor(host);
         await shopper.AddAsync(await ops.ProductAsync("Extern Becher", "EXT-1", 1200, 3));
         var placed = await shopper.PostAsync("/shop/checkout", "action=place", "email=extern@example.org", "b_name=Eva Extern", "b_line1=Weg 3",

@@ -29,6 +29,7 @@ public sealed class PaymentsFixture : IAsyncLifetime
             { Content = JsonContent.Create(new JsonObject { ["title"] = "T-Shirt", ["price_cents"] = 1990, ["stock"] = 100 }) };
         put.Headers.Add("X-Api-Key", ShopHostFixture.ApiKey);
         (await Admin.SendAsync(put)).EnsureSuccessStatusCode();
+        await Shop.Api().OpAsync("coupon.create", """{"code":"SOMMER10","kind":"percent","percent":10}""");
 
         // What the operator does in the services' dashboards: register the shop's webhook addresses.
         StripeSecret = (string)(await Service("https://api.stripe.com/v1/webhook_endpoints", new FormUrlEncodedContent(
@@ -78,11 +79,12 @@ public sealed class PaymentTests(PaymentsFixture f) : IClassFixture<PaymentsFixt
 
     static FormUrlEncodedContent Form(params (string, string)[] fields) => new(fields.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2)));
 
-    /// <summary>A guest buys two T-shirts and picks the method; returns where the shop sends them.</summary>
-    async Task<Uri> Checkout(string method)
+    /// <summary>A guest buys two T-shirts, with a coupon if given, and picks the method; returns where the shop sends them.</summary>
+    async Task<Uri> Checkout(string method, string coupon = "")
     {
         var af = ShopHostFixture.Antiforgery(await _shopper.GetStringAsync("/shop/t-shirt"));
         await _shopper.PostAsync("/shop/cart", Form(("__af", af), ("action", "add"), ("product", "1"), ("qty", "2")));
+        if (coupon.Length > 0) await _shopper.PostAsync("/shop/cart", Form(("__af", af), ("action", "coupon"), ("code", coupon)));
         var seen = Regex.Match(await _shopper.GetStringAsync("/shop/checkout"), "name=\"seen_total\" value=\"(\\d+)\"").Groups[1].Value;
         var r = await _shopper.PostAsync("/shop/checkout", Form(("__af", af), ("action", "place"), ("seen_total", seen),
             ("email", "kunde@example.org"), ("b_name", "Erika Muster"), ("b_line1", "Hauptstr. 1"), ("b_zip", "10115"),
@@ -113,9 +115,9 @@ public sealed class PaymentTests(PaymentsFixture f) : IClassFixture<PaymentsFixt
     int PaidEvents(string number) { lock (f.Events) return f.Events.Count(e => e == "paid " + number); }
 
     /// <summary>A Stripe checkout; returns the session and the order number.</summary>
-    async Task<(string Session, string Number)> StripeOrder()
+    async Task<(string Session, string Number)> StripeOrder(string coupon = "")
     {
-        var page = await Checkout("stripe");
+        var page = await Checkout("stripe", coupon);
         Assert.StartsWith(f.Shop.Base + PaymentsStandIn.PagePath[1..], page.ToString());
         var session = page.Segments[^1];
         return (session, (string)f.Pay.Stripe.Peek(session)!["client_reference_id"]!);
@@ -124,7 +126,11 @@ public sealed class PaymentTests(PaymentsFixture f) : IClassFixture<PaymentsFixt
     [Fact]
     public async Task StripeCheckoutIsPaidBySignedWebhook()
     {
-        var (session, number) = await StripeOrder();
+        var (session, number) = await StripeOrder("SOMMER10");
+        // The coupon's 10 % of 2 x 19.90 goes to Stripe as a one-time coupon: the session asks for the order's discounted total.
+        var sessionData = f.Pay.Stripe.Peek(session)!;
+        Assert.Equal(398, (long)sessionData["total_details"]!["amount_discount"]!);
+        Assert.Equal((long)(await Order(number))["totalCents"]!, (long)sessionData["amount_total"]!);
         // The stand-in's page takes no payment and leads back to the shop's cancel address: the order stays unpaid.
         var page = await _shopper.GetStringAsync(PaymentsStandIn.PagePath + "/" + session);
         var back = WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"]+)\">Back").Groups[1].Value);
