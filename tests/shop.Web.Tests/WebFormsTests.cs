@@ -109,12 +109,17 @@ public class WebFormsTests(SiteFixture site)
     {
         var b = site.NewBrowser();
         var home = await b.Get("default.aspx");
-        var found = await b.Click(home, "imgBtnSearch", F("txtName", "编程", "txtStartPrice", "60", "txtEndPrice", "63"), image: true);
+        var found = await b.Click(home, "imgBtnSearch", F("txtName", "C# 编程", "txtStartPrice", "60", "txtEndPrice", "65"), image: true);
         Assert.Contains("productSearch.aspx", found.Address.ToString());
-        Assert.Contains("C# 编程 第3版", found.Html);
-        Assert.DoesNotContain("C# 编程 第4版", found.Html);
+        Assert.Contains("关键字：C# 编程", found.Html);   // '#' and the rest reach the search encoded
+        Assert.Contains("C# 编程 第5版", found.Html);
+        Assert.DoesNotContain("C# 编程 第6版", found.Html);
 
-        var byControl = await b.Click(found, "productSearch1$imgBtnSearch", F("productSearch1$txtName", "相机"), image: true);
+        var cheap = await b.Click(found, "productSearch1$imgBtnSearch",
+            F("productSearch1$txtName", "C# 编程", "productSearch1$txtStartPrice", "60", "productSearch1$txtEndPrice", "62"), image: true);
+        Assert.Contains("C# 编程 第2版", cheap.Html);
+        Assert.DoesNotContain("C# 编程 第3版", cheap.Html);
+        var byControl = await b.Click(cheap, "productSearch1$imgBtnSearch", F("productSearch1$txtName", "相机"), image: true);
         Assert.Contains("Canon 相机 EOS", byControl.Html);
         Assert.DoesNotContain("Kodak", byControl.Html); // stock 0 is not offered
     }
@@ -192,6 +197,7 @@ public class WebFormsTests(SiteFixture site)
         var b = await NewUser();
         var first = await PlaceOrder(b, "货到付款", 1, 2);
         var second = await PlaceOrder(b, "货到付款", 3);
+        await (await Admin()).Get("admin/OrderOk.aspx?OrderId=" + first);
         var mine = await b.Get("queryOrder.aspx");
         Assert.Contains("queryOrder.aspx?OrderId=" + first, mine.Html);
         Assert.Contains("<span id=\"Label1\">280</span>", mine.Html);   // newest order shown first
@@ -200,6 +206,7 @@ public class WebFormsTests(SiteFixture site)
         var looked = await b.Click(mine, "Button1", F("TextBox1", first));
         Assert.Contains("OrderId=" + first, looked.Address.ToString());
         Assert.Contains("<span id=\"Label1\">85</span>", looked.Html); // 35 + 50
+        Assert.Contains("<span id=\"Label2\">已处理</span>", looked.Html); // the first order's own status
         Assert.Contains("红楼梦", looked.Html);
         Assert.NotEqual(first, second);
     }

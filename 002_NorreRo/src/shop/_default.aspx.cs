@@ -81,7 +81,7 @@ namespace shop
 		//Product Search
 		private void imgBtnSearch_Click(object sender, System.Web.UI.ImageClickEventArgs e)
 		{
-			Response.Redirect("productSearch.aspx?productClass="+dropProductClass.SelectedItem.Text+"&productName="+txtName.Text+"&startPrice="+txtStartPrice.Text+"&endPrice="+txtEndPrice.Text,true);
+			Response.Redirect("productSearch.aspx?productClass="+HttpUtility.UrlEncode(dropProductClass.SelectedItem.Text)+"&productName="+HttpUtility.UrlEncode(txtName.Text)+"&startPrice="+HttpUtility.UrlEncode(txtStartPrice.Text)+"&endPrice="+HttpUtility.UrlEncode(txtEndPrice.Text),true);
 		}
 		//user loging
 		private void imgBtnLoing_Click(object sender, System.Web.UI.ImageClickEventArgs e)

@@ -51,7 +51,7 @@ namespace shop
 						DataGrid1.DataSource = ShowOrderDetail(Request["OrderId"]);
 						DataGrid1.DataBind();
 			
-						orderResult = ds.Tables["My"].Rows[0][2].ToString();
+						orderResult = ds.Tables["My"].Select("OrderId=" + int.Parse(Request["OrderId"]))[0][2].ToString();
 						Label2.Text = orderResult;
 					}
 					else

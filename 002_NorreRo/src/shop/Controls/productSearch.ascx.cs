@@ -56,7 +56,7 @@ namespace shop.Controls
 
 		private void ImageButton1_Click(object sender, System.Web.UI.ImageClickEventArgs e)
 		{
-			Response.Redirect("productSearch.aspx?productClass="+dropProductClass.SelectedItem.Value.ToString()+"&productName="+txtName.Text+"&startPrice="+txtStartPrice.Text+"&endPrice="+txtEndPrice.Text,true);
+			Response.Redirect("productSearch.aspx?productClass="+HttpUtility.UrlEncode(dropProductClass.SelectedItem.Value.ToString())+"&productName="+HttpUtility.UrlEncode(txtName.Text)+"&startPrice="+HttpUtility.UrlEncode(txtStartPrice.Text)+"&endPrice="+HttpUtility.UrlEncode(txtEndPrice.Text),true);
 		}
 	}
 }
