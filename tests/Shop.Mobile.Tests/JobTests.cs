@@ -36,6 +36,17 @@ namespace Shop.Mobile.Tests
 
             Assert.Equal("1", phone.Run(() => catalogue.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text));
             Assert.Equal(1, phone.Run(() => General.LstbrilaRiaViewModels.Single(p => p.ProductId == 102).Qty));
+
+            // Another category and back: the row shows what the basket holds, and + goes on from there.
+            phone.Tap(phone.Shell.Flyout, "lblFlexWiring");
+            phone.Rows<BrilaRiaViewModel>(phone.WaitForTop<Main>().Detail);
+            phone.Tap(phone.Shell.Flyout, "lblGeneralWiring");
+            var again = phone.WaitForTop<Main>().Detail;
+            phone.Rows<BrilaRiaViewModel>(again);
+            Assert.Equal("1", phone.Run(() => again.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text));
+            phone.TapInRow(again, 102, "BtnId");
+            Assert.Equal("2", phone.Run(() => again.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text));
+            Assert.Equal(2, phone.Run(() => General.LstbrilaRiaViewModels.Single(p => p.ProductId == 102).Qty));
         }
 
         [Fact]
@@ -108,6 +119,8 @@ namespace Shop.Mobile.Tests
 
             var shops = phone.Rows<ClassModels.ShopsViewModel>(catalogue);
             Assert.Equal(new[] { "Ace Electricals", "Ace Lighting Hub" }, shops.Select(s => s.ShopName));
+            Assert.Equal(new[] { "Ace Electricals", "Ace Lighting Hub" },
+                phone.Run(() => catalogue.FindByName<ListView>("lstView").TemplatedItems.Select(c => c.FindByName<Label>("lblShopName").Text).ToList()));
             phone.TapRow(catalogue, 1);
             phone.WaitForTop<ShowPopupDemo>();
         }

@@ -119,7 +119,7 @@ namespace Shop.Views
                 phone.RegisteredPrice = int.Parse(phone.RegisteredPrice).ToString("#,####.00");
                 phone.UnRegisteredPrice = int.Parse(phone.UnRegisteredPrice).ToString("#,####.00");
             }
-            lstView.ItemsSource = lst;
+            lstView.ItemsSource = lst.Select(p => Models.General.LstbrilaRiaViewModels.First(o => o.ProductId == p.ProductId)).ToList();
             UserDialogs.Instance.HideLoading();
         }
         async void LoadShops()
