@@ -28,13 +28,14 @@ namespace Shop.Mobile.Tests
         [Fact]
         public void A2_PlusAndMinusChangeTheQuantityShownAndInTheBasket()
         {
+            string QtyShown(Page page) => phone.Run(() => page.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text);
             var catalogue = phone.Shell.Detail;
             phone.Rows<BrilaRiaViewModel>(catalogue);
             phone.TapInRow(catalogue, 102, "BtnId");
             phone.TapInRow(catalogue, 102, "BtnId");
             phone.TapInRow(catalogue, 102, "BtnMinus");
 
-            Assert.Equal("1", phone.Run(() => catalogue.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text));
+            Assert.Equal("1", QtyShown(catalogue));
             Assert.Equal(1, phone.Run(() => General.LstbrilaRiaViewModels.Single(p => p.ProductId == 102).Qty));
 
             // Another category and back: the row shows what the basket holds, and + goes on from there.
@@ -43,9 +44,9 @@ namespace Shop.Mobile.Tests
             phone.Tap(phone.Shell.Flyout, "lblGeneralWiring");
             var again = phone.WaitForTop<Main>().Detail;
             phone.Rows<BrilaRiaViewModel>(again);
-            Assert.Equal("1", phone.Run(() => again.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text));
+            Assert.Equal("1", QtyShown(again));
             phone.TapInRow(again, 102, "BtnId");
-            Assert.Equal("2", phone.Run(() => again.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text));
+            Assert.Equal("2", QtyShown(again));
             Assert.Equal(2, phone.Run(() => General.LstbrilaRiaViewModels.Single(p => p.ProductId == 102).Qty));
         }
 
