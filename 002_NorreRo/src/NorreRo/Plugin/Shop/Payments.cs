@@ -112,9 +112,9 @@ internal static class Payments
             if (obj["error"]?.GetValue<string>() is { Length: > 0 } err) return new PaymentStart(null, err);
             if (obj["redirect"]?.GetValue<string>() is { Length: > 0 } url) return new PaymentStart(url, null);
         }
-        // When no answer gives a usable redirect or error, neither is set, which is the same
-        // result the bank path returns.
-        return new PaymentStart(null, null);
+        // When no answer gives a usable redirect or error, the method is reported as unknown,
+        // so the order is not taken for a bank order.
+        return new PaymentStart(null, "unknown");
     }
 
     /// <summary>Bank transfer needs no provider: the customer gets the order by mail with the
