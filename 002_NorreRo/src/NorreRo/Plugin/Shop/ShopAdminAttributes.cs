@@ -196,7 +196,7 @@ internal static class ShopAdminAttributes
                     },
                     Ui.Input("unit", ctx.T("shop.adm.attrUnit"), existing.Unit) with { Help = ctx.T("shop.adm.attrUnitHelp") })],
                 [Ui.Card(ctx.T("shop.adm.secPlace"),
-                    Ui.Checkbox("filterable", ctx.T("shop.adm.attrFilterable"), existing.Filterable || id == 0) with
+                    Ui.Checkbox("filterable", ctx.T("shop.adm.attrFilterable"), existing.Filterable || (id == 0 && error is null)) with
                     {
                         Help = ctx.T("shop.adm.attrFilterableHelp"),
                     },
@@ -207,7 +207,7 @@ internal static class ShopAdminAttributes
                     Ui.Input("sort", ctx.T("shop.adm.sort"), Intl(existing.Sort), UiInputType.Number) with { Min = "0" },
                     id != 0
                         ? (UiNode)Ui.KeyValue((ctx.T("shop.adm.slug"), existing.Slug))
-                        : Ui.Input("slug", ctx.T("shop.adm.slug"), "") with { Help = ctx.T("shop.adm.attrSlugHelp") })]),
+                        : Ui.Input("slug", ctx.T("shop.adm.slug"), ctx.Request.F("slug")) with { Help = ctx.T("shop.adm.attrSlugHelp") })]),
             Ui.FormActions(Ui.Submit(ctx.T("action.save")), Ui.Button(ctx.T("action.cancel"), $"{Section}/attributes", UiButtonKind.Secondary)));
 
         // Stack receives null in place of the alert when there is no validation error.
