@@ -501,7 +501,11 @@ internal static class ShopAiOps
         {
             if (parentKey.Trim().Length == 0) n = n with { ParentId = 0 };
             else if (await store.CategoryBySlugAsync(parentKey.Trim(), ct) is { } p)
+            {
+                if (ShopCategories.IdsUnder(await store.CategoriesAsync(ct), c.Id).Contains(p.Id))
+                    return Answer("failed", "Eine Kategorie kann nicht unter sich selbst oder eine ihrer Unterkategorien gestellt werden.");
                 n = n with { ParentId = p.Id };
+            }
             else return Answer("failed", $"Die übergeordnete Kategorie „{parentKey.Trim()}" + "“ gibt es nicht – erst category.create.");
         }
         // The whole record is saved, with its slug and Sort unchanged. The undo carries the
