@@ -3,7 +3,7 @@
  * documents, and reads products and variants back from them. Each export builds a list of rows, a
  * header row first and then one row per record in the same column order, and hands it to
  * ShopCsv.Document with the caller's format. The import reads the product sheet first and the
- * variant sheet second. Both passes share the slugs seen, the SKUs given out in this run and the
+ * variant sheet second. Both passes share the slugs of rows that passed, the SKUs given out in this run and the
  * category list, so later rows see what earlier rows did. Variant price deltas are read before the
  * product pass so that price checks already use them.
  */
@@ -313,9 +313,10 @@ internal static class ShopExport
         // The category list grows during the run, so a category made by one row is found by later
         // rows.
         var cats = (await store.CategoriesAsync(ct)).ToList();
-        // Slugs handled in this run, compared case-insensitively; it rejects duplicate rows and
-        // lets a dry run treat products from this sheet as existing in the variant pass.
+        // Slugs handled in this run, compared case-insensitively; it rejects duplicate rows.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Slugs whose product row passed all checks; a dry run treats these as existing in the variant pass.
+        var planned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var skus = new Dictionary<string, string>();                 // SKU → Artikel, in diesem Lauf vergeben
         // Aufpreise aus dem Varianten-CSV, damit die Preisprüfung unten die neuen Werte kennt.
         var deltasOfFile = VariantDeltasOf(variantsCsv);
@@ -507,6 +508,7 @@ internal static class ShopExport
                 // saved.
                 if (error is not null) { lines.Add(new(ri + 1, subject, ctx.T("shop.imp.skipped", error), false)); skippedN++; continue; }
                 if (!dryRun) await store.SaveProductAsync(p, ct);
+                planned.Add(slug);
                 // The SKU is recorded in dry runs too, so a later row in the same sheet with the
                 // same SKU is refused either way.
                 if (p.Sku.Length > 0) skus[p.Sku] = slug;
@@ -567,7 +569,7 @@ internal static class ShopExport
                     var existing = await store.ProductBySlugAsync(slug, ct);
                     // Ein Probelauf gilt die im selben CSV geschriebene Artikel-Zeile als wirklich, sonst landet jede
                     // Variante je Artikel als "übersprungen" im Bericht, der Echtlauf schreibt dieselbe Zeile sehr wohl.
-                    var willExist = existing is not null || (dryRun && seen.Contains(slug));
+                    var willExist = existing is not null || (dryRun && planned.Contains(slug));
                     var subject = $"{slug} / {name}";
                     string? error = null;
                     // Variantennamen sind auf 80 Zeichen begrenzt.
