@@ -139,7 +139,7 @@ static partial class ShopPublic {
                 ? "<div class=\"shop-muted shop-small\">" + ShopHtml.E(Trunc(p.Summary, 110)) + "</div>" : "",
             ["price"] = show.Price ? price : "",
             ["price_old"] = show.Price && p.OnSale && variants.Count == 0 ? M(ctx, cfg, p.CompareCents) : "",
-            ["save_percent"] = p.OnSale && variants.Count == 0 ? Intl(p.SavePercent) : "",
+            ["save_percent"] = show.Price && p.OnSale && variants.Count == 0 ? Intl(p.SavePercent) : "",
             ["price_html"] = show.Price
                 ? "<div class=\"shop-price\">" + ShopHtml.E(price) + WasHtml(ctx, cfg, p, variants) + "</div>" : "",
             ["tags_html"] = show.Tags && tags.Count > 0
