@@ -1771,7 +1771,7 @@ sealed class ShopStore
 
     /// <summary>
     /// Record a webhook event id. False when it was already recorded, callers stop there.
-    /// A failed insert, such as a duplicate key from a concurrent delivery, also answers false.
+    /// An insert that fails because a concurrent delivery already stored the id also answers false.
     /// </summary>
     public async Task<bool> TryRecordWebhookAsync(string eventId, string provider, CancellationToken ct = default)
     {
@@ -1788,7 +1788,11 @@ sealed class ShopStore
             }, ct);
             return true;
         }
-        catch { return false; }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            if (await T("webhook_events").FindByAsync("event_id", eventId, ct) is not null) return false;
+            throw;
+        }
     }
 
     // ------------------------------------------------------ addresses
