@@ -522,8 +522,8 @@ internal static class ShopWithdrawals
     /// Auswahldialog: laedt die Bestellliste nach und filtert sie nach der Eingabe.
     /// Ohne Dialog-Unterstuetzung fuehrt der Link zu ?pick=1, wo der Platzhalter gefuellt wird.
     /// </summary>
-    private const string PickerScript = "<script>(function(){var a=document.querySelector('[data-wd-pick]');if(!a||!window.fetch||!window.HTMLDialogElement)return;\r\n" +
-        "a.addEventListener('click',function(e){e.preventDefault();var d=document.createElement('dialog');d.className='shop-fdialog';\r\n" +
+    private const string PickerScript = "<script>(function(){var a=document.querySelector('[data-wd-pick]');if(!a)return;\r\n" +
+        "if(window.fetch&&window.HTMLDialogElement)a.addEventListener('click',function(e){e.preventDefault();var d=document.createElement('dialog');d.className='shop-fdialog';\r\n" +
         "d.innerHTML='<div class=\"hd\"><strong></strong><button type=\"button\" class=\"x\">×</button></div><input type=\"search\" class=\"q\"><div class=\"body\"><p class=\"shop-muted\">…</p></div>';\r\n" +
         "d.querySelector('strong').textContent=a.getAttribute('data-title')||'';var x=d.querySelector('.x');x.setAttribute('aria-label',a.getAttribute('data-close')||'');\r\n" +
         "var q=d.querySelector('.q');q.placeholder=a.getAttribute('data-search')||'';q.setAttribute('aria-label',q.placeholder);var body=d.querySelector('.body');\r\n" +
