@@ -134,7 +134,7 @@ internal sealed class StripeClient
         finally
         {
             // Ein eigens gebauter Client gehört nur diesem Aufruf.
-            if (HandlerFactory is not null) http.Dispose();
+            if (!ReferenceEquals(http, Shared)) http.Dispose();
         }
     }
 
