@@ -125,7 +125,12 @@ internal static class StripePayments
                     await client.PostAsync("/v1/checkout/sessions/" + Uri.EscapeDataString(order.PaymentRef) + "/expire", [], null, ct);
                 }
             }
-            catch (StripeException ex) { ctx.Log("Alte Sitzung von " + order.Number + ": " + ex.Message); }
+            catch (StripeException ex)
+            {
+                ctx.Log("Alte Sitzung von " + order.Number + ": " + ex.Message);
+                await new ShopStore(ctx.Data).UpdateOrderAsync(order.Id, new Dictionary<string, object> { ["payment_ref"] = order.PaymentRef }, ct);
+                return new(null, ctx.T("shop.err.payment"));
+            }
         }
 
         // The attempt value is the first eight hex characters of a new Guid. It makes the coupon
