@@ -128,6 +128,10 @@ namespace Shop.Controllers
             if (UserSession != null)
             {
                 Admin admin = db.Admins.Find(id);
+                if (admin == null)
+                {
+                    return HttpNotFound();
+                }
                 db.Admins.Remove(admin);
                 db.SaveChanges();
                 return RedirectToAction("Index");
@@ -159,7 +163,7 @@ namespace Shop.Controllers
                     var Admin = db.Admins.Where(a => a.name.Equals(A.name) && a.password.Equals(A.password)).FirstOrDefault();
                     if (Admin != null)
                     {
-                        Session["LogedUserID"] = A;
+                        Session["LogedUserID"] = Admin;
                         return RedirectToAction("AfterLogin");
                     }
                 }
@@ -183,6 +187,15 @@ namespace Shop.Controllers
             Session.Clear();
             Session.Abandon();
             return RedirectToAction("Index", "Home");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                db.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
     }
