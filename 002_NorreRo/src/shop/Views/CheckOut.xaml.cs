@@ -37,7 +37,7 @@ namespace Shop.Views
                 lblQty.Text = lstCheckOutViewModel.Where(o => o.Qty > 0).Sum(o => o.Qty).ToString();
                 // The total re-parses the formatted line amounts, so line amounts must keep a
                 // format this same stripping can turn back into a number.
-                lblTotalAmount.Text = lstCheckOutViewModel.Where(o => o.Qty > 0).Sum(o => long.Parse(o.UnRegisteredPrice.Replace(",", "").Replace(".00", ""))).ToString("#,###");
+                lblTotalAmount.Text = lstCheckOutViewModel.Where(o => o.Qty > 0).Sum(o => long.Parse(o.UnRegisteredPrice.Replace(",", "").Replace(".00", ""))).ToString("#,##0");
 
                 int? Discount = General.GetUsersDetail().UserPercentage;
 
@@ -48,7 +48,7 @@ namespace Shop.Views
 
                 // The net total is the total minus the discount, read back from the label texts
                 // that were just set.
-                lblGrossTotalAmount.Text = (double.Parse(lblTotalAmount.Text) - double.Parse(lblDiscountAmount.Text)).ToString("#,###");
+                lblGrossTotalAmount.Text = (double.Parse(lblTotalAmount.Text) - double.Parse(lblDiscountAmount.Text)).ToString("#,##0");
                 lblGrossQty.Text = lblQty.Text;
 
                 var tapGestureRecognizer = new TapGestureRecognizer();
