@@ -93,11 +93,13 @@ namespace Shop.Views
             }
         }
 
-        void SearchBar_OnTextChanged(object sender, TextChangedEventArgs e)
+        async void SearchBar_OnTextChanged(object sender, TextChangedEventArgs e)
         {
             UserDialogs.Instance.ShowLoading("Loading");
             Task.Delay(20000);
-            var lst = Models.General.GetCollectionResponse<ClassModels.ShopsViewModel>(new ClassModels.ShopsViewModel { ShopName = e.NewTextValue }, "Shops/SearchShops");
+            var lst = await Task.Run(() => Models.General.GetCollectionResponse<ClassModels.ShopsViewModel>(new ClassModels.ShopsViewModel { ShopName = e.NewTextValue }, "Shops/SearchShops"));
+            // An answer for text that has since changed is left for the newer search.
+            if (((SearchBar)sender).Text != e.NewTextValue) return;
             lstView.ItemsSource = lst;
             UserDialogs.Instance.HideLoading();
         }
@@ -145,7 +147,7 @@ namespace Shop.Views
                 if (response.IsSuccessStatusCode)
                 {
                     var content = response.Content.ReadAsStringAsync().Result;
-                    var s = JsonConvert.DeserializeObject<ShopsViewModel>(outString);
+                    var s = JsonConvert.DeserializeObject<ShopsViewModel>(content);
                 }
 
 
