@@ -40,16 +40,19 @@ namespace Shop.Views
             var item = e.Item as ShopsViewModel;
 
         }
-        private void SearchBar_OnTextChanged(object sender, TextChangedEventArgs e)
+        private async void SearchBar_OnTextChanged(object sender, TextChangedEventArgs e)
         {
             UserDialogs.Instance.ShowLoading("Loading");
             Task.Delay(20000);
-            var model = General.GetCollectionResponse<ShopsViewModel>(
+            var searchText = e.NewTextValue;
+            var model = await Task.Run(() => General.GetCollectionResponse<ShopsViewModel>(
             new ShopsViewModel
             {
-                ShopName = e.NewTextValue,
+                ShopName = searchText,
             }
-            , "Shops/SearchShops");
+            , "Shops/SearchShops"));
+            // An answer for text that has since changed is left for the newer search.
+            if (((SearchBar)sender).Text != searchText) return;
 
             lstView.ItemsSource = model;
             UserDialogs.Instance.HideLoading();
@@ -86,25 +89,30 @@ namespace Shop.Views
                 BOX.ContactNo = "88888";
                 string sContent = JsonConvert.SerializeObject(BOX);
                 var byteContent = new StringContent(sContent, UTF8Encoding.UTF8, "application/json");
-                var http = new System.Net.Http.HttpClient
+                using (var http = new System.Net.Http.HttpClient
                 {
                     BaseAddress = new Uri("http://203.0.113.10/ShopAPI/")
-                };
-                http.DefaultRequestHeaders.Clear();
-                http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.ASCIIEncoding.ASCII.GetBytes(string.Format("{0}:{1}", "<API_USER>", "<API_PASSWORD>"))));
-                var uri = "http://203.0.113.10/ShopAPI/api/Shops/saveshops";
-                var response = http.PostAsync(uri, byteContent).Result;
-                if (response.IsSuccessStatusCode)
+                })
                 {
-                    string Responsee = response.Content.ReadAsStringAsync().Result;
+                    http.DefaultRequestHeaders.Clear();
+                    http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.ASCIIEncoding.ASCII.GetBytes(string.Format("{0}:{1}", "<API_USER>", "<API_PASSWORD>"))));
+                    var uri = "http://203.0.113.10/ShopAPI/api/Shops/saveshops";
+                    using (var response = await http.PostAsync(uri, byteContent))
+                    {
+                        if (response.IsSuccessStatusCode)
+                        {
+                            string Responsee = await response.Content.ReadAsStringAsync();
 
-                    var items = JsonConvert.DeserializeObject<ShopsViewModel>(sContent);
+                            var items = JsonConvert.DeserializeObject<ShopsViewModel>(Responsee);
 
+                        }
+                    }
                 }
             }
             catch (Exception ex)
             {
+                await DisplayAlert("Error", ex.Message, "OK");
             }
         }
     }
