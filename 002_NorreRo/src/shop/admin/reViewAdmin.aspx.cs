@@ -99,7 +99,7 @@ namespace shop.admin
 			if(curPage>=int.Parse(pTotal.Text))
 				pageNow.Text=pTotal.Text;
 			refreshProduct();
-			if(pageNow.Text==(int.Parse(pTotal.Text)+1).ToString())
+			if(pageNow.Text==pTotal.Text)
 				Label2.Text="对不起，本页已经是最后一页了！";
 		}
 
