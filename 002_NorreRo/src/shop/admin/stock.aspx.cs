@@ -143,11 +143,14 @@ namespace shop.admin
 		{
 			pageNow.Text=(int.Parse(pageNow.Text)+1).ToString();
 			curPage=int.Parse(pageNow.Text);
-			if(curPage>=int.Parse(pTotal.Text))
-				pageNow.Text=pTotal.Text;
+			if(curPage>int.Parse(pTotal.Text))
+				curPage=int.Parse(pTotal.Text);
 			refreshProduct();
 			if(pageNow.Text==(int.Parse(pTotal.Text)+1).ToString())
+			{
+				pageNow.Text=pTotal.Text;
 				Label2.Text="对不起，本页已经是最后一页了！";
+			}
 		}
 
 		private void toEnd_Click(object sender, System.EventArgs e)
@@ -170,7 +173,15 @@ namespace shop.admin
 				if(DropDownList1.SelectedItem.Value.ToString()=="0")
 				{
 					mySql1="select ProductId,PName,PPrice,PMemberPrice,PStock from Product where ProductId=";
-					mySql1=mySql1+int.Parse(txtSearch.Text)+" order by ProductId desc";
+					try
+					{
+						mySql1=mySql1+int.Parse(txtSearch.Text)+" order by ProductId desc";
+					}
+					catch(FormatException)
+					{
+						Label3.Text="请输入正确的商品编号！";
+						return;
+					}
 				}
 				else
 				{
