@@ -99,10 +99,14 @@ namespace shop.admin
 		{
 			pageNow.Text=(int.Parse(pageNow.Text)+1).ToString();
 			curPage=int.Parse(pageNow.Text);
+			bool pastEnd=curPage>int.Parse(pTotal.Text);
 			if(curPage>=int.Parse(pTotal.Text))
+			{
+				curPage=int.Parse(pTotal.Text);
 				pageNow.Text=pTotal.Text;
+			}
 			refreshProduct();
-			if(pageNow.Text==(int.Parse(pTotal.Text)+1).ToString())
+			if(pastEnd)
 				Label2.Text="对不起，本页已经是最后一页了！";
 		}
 
