@@ -19,7 +19,7 @@ namespace shop
 			// 在此处放置用户代码以初始化页面
 			if(!IsPostBack)
 			{
-				lblOrderId.Text=Request["OrderId"].ToString();
+				lblOrderId.Text=HttpUtility.HtmlEncode(Request["OrderId"].ToString());
 				if(Request["Mode"].ToString()=="网上支付")
 					Panel1.Visible=true;
 				else
