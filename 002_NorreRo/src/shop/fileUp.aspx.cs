@@ -43,15 +43,20 @@ namespace shop
 		private void Button1_ServerClick(object sender, System.EventArgs e)
 		{
 			string fileName;
-			fileName=DateTime.Now.ToString();
+			fileName=DateTime.Now.ToString("yyyyMMddHHmmss");
 			fileName=fileName.Replace("-","");
 			fileName=fileName.Replace(":","");
 			fileName=fileName.Replace(" ","");
-			fileName=fileName.Replace("/","");
 			//get the file's extension
 			string filePath=File1.PostedFile.FileName;
 			int Step=filePath.IndexOf(".");  
-			filePath=filePath.Substring(Step,4);
+			filePath=System.IO.Path.GetExtension(filePath);
+			string ext=filePath.ToLower();
+			if(ext!=".jpg" && ext!=".jpeg" && ext!=".gif" && ext!=".png" && ext!=".bmp")
+			{
+				this.Span1.InnerHtml="文件类型不允许！";
+				return;
+			}
 			fileName=fileName+filePath;
 			string filePath2=Server.MapPath("pic");
 			fileName=filePath2+"\\"+fileName;
