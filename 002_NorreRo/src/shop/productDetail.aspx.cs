@@ -55,7 +55,7 @@ namespace shop
 
 			string strSql = "insert into review (GuestName,GuestContent,ProductId) values ('";
 			strSql +=myStringFillter.strFillter(txtName.Text)+"','";
-			strSql +=myStringFillter.strFillter(txtContent.Text)+" '," +pId+")";
+			strSql +=myStringFillter.strFillter(txtContent.Text)+"'," +pId+")";
 			SqlDbCls mySqlDbCls = new SqlDbCls(strSql);
 			mySqlDbCls.ExecuteSql();
 			
