@@ -33,9 +33,9 @@ namespace shop
 					Label2.Text = "你没有输入产品名称关键字！";
 				else
 				{
-					Label2.Text = "关键字："+productName+"  以下是我们为您找到的结果";
+					Label2.Text = "关键字："+Server.HtmlEncode(productName)+"  以下是我们为您找到的结果";
 	
-				if(startPrice=="" | endPrice=="")
+				if(string.IsNullOrEmpty(startPrice) | string.IsNullOrEmpty(endPrice))
 				{
 				string strSql = "Select ProductId,PName,PPrice,PMemberPrice,PClick,";
 				strSql +="PTime,PStock from Product where PName like '%";   	
