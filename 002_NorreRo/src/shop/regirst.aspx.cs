@@ -48,7 +48,7 @@ namespace shop
 		{
 			if(!IsPostBack)
 			{
-				txtMName.Text = Request["userName"].ToString();
+				txtMName.Text = Convert.ToString(Request["userName"]);
 			}
 		}
 
