@@ -53,7 +53,7 @@ namespace shop
 			if (myDataSet.Tables["My"].Rows.Count >=1)
 				Label1.Text ="用户名已经存在！请使用其它名字！";
 			else
-				Response.Redirect("regirst.aspx?userName="+txtName1.Text,true);
+				Response.Redirect("regirst.aspx?userName="+Server.UrlEncode(txtName1.Text),true);
 		}
 	}
 }
