@@ -10,9 +10,12 @@ namespace shop
 	public abstract class xmlCount : System.Web.UI.UserControl
 	{
 		protected System.Web.UI.WebControls.Label Label1;
+		private static readonly object countLock = new object();
 
 		private void Page_Load(object sender, System.EventArgs e)
 		{
+			lock (countLock)
+			{
 			string xmlFile = Server.MapPath("xmlCount.xml");
 			XmlDocument doc= new XmlDocument();
 			doc.XmlResolver = null;
@@ -27,6 +30,7 @@ namespace shop
 			string secondValue = el.ChildNodes.Item(1).InnerText;
 			doc.Save(xmlFile);
 			Label1.Text = cou;
+			}
 		}
 
 		#region Web 窗体设计器生成的代码
