@@ -562,7 +562,12 @@ internal static class ShopApi
             // is rejected.
             var parent = Str(o, "parent");
             if (parent.Length == 0) c = c with { ParentId = 0 };
-            else if (await store.CategoryBySlugAsync(parent, ct) is { } up) c = c with { ParentId = up.Id };
+            else if (await store.CategoryBySlugAsync(parent, ct) is { } up)
+            {
+                if (existing is not null && ShopCategories.IdsUnder(await store.CategoriesAsync(ct), existing.Id).Contains(up.Id))
+                    return Fail(400, "Eine Kategorie kann nicht unter sich selbst oder eine ihrer Unterkategorien gestellt werden.");
+                c = c with { ParentId = up.Id };
+            }
             else return Fail(400, $"Die übergeordnete Kategorie „{parent}“ gibt es nicht.");
         }
         await store.SaveCategoryAsync(c, ct);
