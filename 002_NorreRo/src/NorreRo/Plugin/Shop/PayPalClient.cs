@@ -156,7 +156,7 @@ internal sealed class PayPalClient
         }
         catch (HttpRequestException e) { throw new PayPalException("PayPal ist nicht erreichbar: " + e.Message, 0, "network"); }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested) { throw new PayPalException("PayPal antwortet nicht (Zeitüberschreitung).", 0, "timeout"); }
-        finally { if (HandlerFactory is not null) http.Dispose(); }
+        finally { if (!ReferenceEquals(http, Shared)) http.Dispose(); }
     }
 
     /// <summary>Lässt PayPal selbst die Unterschrift eines Webhooks prüfen.</summary>
