@@ -63,6 +63,7 @@ public sealed class ApiTests(ShopHostFixture host) : IClassFixture<ShopHostFixtu
     {
         var api = host.Api();
         Assert.Equal(HttpStatusCode.Created, (await api.CallAsync("PUT", V1 + "categories/kaffee", """{"name":"Kaffee"}""")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.CallAsync("PUT", V1 + "categories/kaffee", """{"parent":"kaffee"}""")).Status);
         var (status, p) = await api.CallAsync("PUT", V1 + "products/ESP-1000", """
             {"title":"Espresso Bohne 1 kg","price_cents":2490,"stock":120,"category":"kaffee",
              "variants":[{"sku":"ESP-1000-M","name":"Gemahlen","price_delta_cents":0,"stock":40}]}

@@ -25,6 +25,7 @@ public sealed class OperationTests(ShopHostFixture host) : IClassFixture<ShopHos
         Assert.Equal(990, (await ops.OpAsync("product.read", """{"product":"tasse-rot"}"""))["data"]!["priceCents"]!.GetValue<int>());
 
         var category = await ops.OpAsync("category.create", """{"name":"Tee","parent":"geschirr"}""");
+        Assert.Equal("failed", Status(await ops.OpAsync("category.update", """{"category":"geschirr","parent":"tee"}""")));
         var renamed = await ops.OpAsync("category.update", """{"category":"tee","name":"Grüner Tee"}""");
         await ops.UndoAsync(renamed);
         Assert.Contains((await ops.OpAsync("category.list"))["data"]!.AsArray(), c => c!["name"]!.GetValue<string>() == "Tee");

@@ -122,6 +122,7 @@ public class WebFormsTests(SiteFixture site)
         var byControl = await b.Click(cheap, "productSearch1$imgBtnSearch", F("productSearch1$txtName", "相机"), image: true);
         Assert.Contains("Canon 相机 EOS", byControl.Html);
         Assert.DoesNotContain("Kodak", byControl.Html); // stock 0 is not offered
+        Assert.Contains("Canon 相机 EOS", (await b.Get("productSearch.aspx?productName=" + Uri.EscapeDataString("相机"))).Html); // no price given
     }
 
     [Fact]
@@ -218,6 +219,7 @@ public class WebFormsTests(SiteFixture site)
         var up = await b.Get("fileUp.aspx");
         var uploaded = await b.PostMultipart(up, "Button1", "File1", "photo.gif", "GIF89a"u8.ToArray());
         Assert.Contains("文件上传成功！", uploaded.Html);
+        Assert.Contains("文件类型不允许！", (await b.PostMultipart(up, "Button1", "File1", "notes.txt", "notes"u8.ToArray())).Html);
 
         int Visits(Page p) => int.Parse(Regex.Match(p.Html, @"访问次数：<span id=""xmlCount1_Label1"">(\d+)").Groups[1].Value);
         var before = Visits(await b.Get("default.aspx"));
@@ -324,6 +326,7 @@ public class WebFormsTests(SiteFixture site)
         var entry = await b.Get("userEntry.aspx");
         Assert.Contains("用户名已经存在！", (await b.Click(entry, "ImageButton2", F("txtName1", "demo"), image: true)).Html);
 
+        Assert.Contains("btnSubmit", (await b.Get("regirst.aspx")).Html); // opened without a name
         var name = NewName();
         var refused = await Register(b, name, "pw", heardFrom: "0");
         Assert.Contains("regirst.aspx", refused.Address.ToString());
@@ -365,6 +368,8 @@ public class WebFormsTests(SiteFixture site)
         Assert.Contains("请输入订单号！", orders.Html);
         var stock = await admin.Click(await admin.Get("admin/stock.aspx"), "btnSearch", F("txtSearch", ""));
         Assert.Contains("请输入查询关键字！", stock.Html);
+        var byId = await admin.Click(await admin.Get("admin/stock.aspx"), "btnSearch", F("DropDownList1", "0", "txtSearch", "abc"));
+        Assert.Contains("请输入正确的商品编号！", byId.Html);
     }
 
     [Fact]
