@@ -1,6 +1,6 @@
 // Two members moved here from ShopPublic.cs, left out of the build (README, "Left out of the build"):
 // a shorter CartAsync that repeats the full one in ShopPublic.Cart.cs, and a RelatedAsync overload
-// whose caller now uses the one in ShopPublic.7.cs. Both call helpers found nowhere in the plug-in.
+// whose caller now uses the one in ShopPublic.Related.cs. Both call helpers found nowhere in the plug-in.
 using System.Text.Json.Nodes;
 
 namespace NorreRo.Plugin.Shop;
