@@ -7,7 +7,7 @@ using Xunit;
 namespace shop.Web.Tests;
 
 /// <summary>
-/// The site at 002_NorreRo/src/shop, started once per test run with its own start.sh (after "start.sh reset", so the
+/// The site at NorreRo/src/shop, started once per test run with its own start.sh (after "start.sh reset", so the
 /// database holds the sample data only) and stopped when the run ends. Test classes join [Collection(SiteCollection.Name)].
 /// </summary>
 public sealed class SiteFixture
@@ -34,7 +34,7 @@ sealed class ShopSite
         var dir = new DirectoryInfo(SourceDir());
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "EnterpriseApplications.sln"))) dir = dir.Parent;
         if (dir == null) throw new InvalidOperationException("repository root not found above " + SourceDir());
-        SiteDir = Path.Combine(dir.FullName, "002_NorreRo", "src", "shop");
+        SiteDir = Path.Combine(dir.FullName, "NorreRo", "src", "shop");
         Run("reset");
         var output = Run("");
         var address = Regex.Match(output, @"http://\S+").Value;
