@@ -1,4 +1,4 @@
-// The shop's admin section (jobs P12-P20) through its pages as the host stand-in serves them after admin sign-in,
+// The shop's admin section through its pages as the host stand-in serves them after admin sign-in,
 // with orders placed through the shop's own cart and checkout.
 using System.Net;
 using System.Text;
@@ -133,7 +133,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     static string Text(string html) => AdminForms.Words(html);
 
     [Fact]
-    public async Task P12_DashboardShowsBadgeTileAttentionNotesAndCard()
+    public async Task DashboardShowsBadgeTileAttentionNotesAndCard()
     {
         var (number, page) = await shop.OrderAsync("teekanne", 0, 1, "p12@example.org");
         await Admin.SubmitAsync(page, "action", ("action", "paid"));
@@ -149,7 +149,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P13_ShippingWithTrackingMailsTheCustomer()
+    public async Task ShippingWithTrackingMailsTheCustomer()
     {
         var (number, page) = await shop.OrderAsync("teekanne", 0, 1, "p13@example.org");
         await Admin.SubmitAsync(page, "action", ("action", "paid"));
@@ -167,7 +167,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P13_CancelGivesTheStockBack()
+    public async Task CancelGivesTheStockBack()
     {
         var before = await shop.VariantStockAsync("teekanne");
         var (_, page) = await shop.OrderAsync("teekanne", 1, 2, "p13c@example.org");
@@ -180,7 +180,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P13_StatusChangesFollowTheTransitions()
+    public async Task StatusChangesFollowTheTransitions()
     {
         var (_, page) = await shop.OrderAsync("teekanne", 0, 1, "p13s@example.org");
         // Awaiting payment: paid and cancel are offered; shipping, completing and refunding are refused.
@@ -213,7 +213,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P14_ProductWithGeneratedVariantsAttributeImageAndFile()
+    public async Task ProductWithGeneratedVariantsAttributeImageAndFile()
     {
         await Admin.SubmitAsync("/admin/p/shop/attributes/new", "name", ("name", "Glasur"), ("kind", "choice"), ("options", "Matt\nGlänzend"));
         var r = await Admin.SubmitAsync("/admin/p/shop/products/new", "title", ("title", "Tasse"), ("price", "7,50"), ("category", "teekannen"),
@@ -240,7 +240,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P14_CategoryRuleCollectsProducts()
+    public async Task CategoryRuleCollectsProducts()
     {
         var r = await Admin.SubmitAsync("/admin/p/shop/categories/new", "name", ("name", "Angebote"), ("rule", "price<30"));
         Assert.Equal(HttpStatusCode.Redirect, r.Status);
@@ -250,7 +250,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P15_BrandAttributeAndCouponAreCreated()
+    public async Task BrandAttributeAndCouponAreCreated()
     {
         Assert.Equal(HttpStatusCode.Redirect, (await Admin.SubmitAsync("/admin/p/shop/brands/new", "name", ("name", "Porzellanwerk"), ("summary", "Fein"))).Status);
         Assert.Equal(HttpStatusCode.Redirect, (await Admin.SubmitAsync("/admin/p/shop/attributes/new", "name", ("name", "Farbe"), ("kind", "choice"), ("options", "Weiß\nBlau"))).Status);
@@ -263,7 +263,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P16_CustomersListAndDetail()
+    public async Task CustomersListAndDetail()
     {
         var (number, _) = await shop.OrderAsync("teekanne", 0, 1, "p16@example.org");
         var list = await Admin.GetStringAsync("/admin/p/shop/customers");
@@ -275,7 +275,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P17_ConditionsAndSettings()
+    public async Task ConditionsAndSettings()
     {
         var r = await Admin.SubmitAsync("/admin/p/shop/shipping", "name_new", ("name_new", "EU"), ("countries_new", "AT,FR"), ("price_new", "12,00"));
         Assert.Equal(HttpStatusCode.Redirect, r.Status);
@@ -292,7 +292,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P18_WithdrawalListAndOne()
+    public async Task WithdrawalListAndOne()
     {
         var shopper = shop.Host.Client();
         var review = await shopper.SubmitAsync("/shop/widerrufen", "items_text", ("action", "review"), ("name", "Kim Kunde"),
@@ -310,7 +310,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P20_ExportAndReimportTheCatalog()
+    public async Task ExportAndReimportTheCatalog()
     {
         var csv = (await Admin.SubmitAsync("/admin/p/shop/data", "kind", ("kind", "products"))).Html;
         Assert.Contains("teekanne;Teekanne;", csv);
@@ -328,7 +328,7 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 
     [Fact]
-    public async Task P20_ImportChecksEachRow()
+    public async Task ImportChecksEachRow()
     {
         var csv = "slug;title;price;tax\nbad-price;Kaputt;abc;19\n;;1,00;19\ngood;Gut;3,00;19\n";
         var report = (await Admin.UploadAsync("/admin/p/shop/data", [("action", "import"), ("dry", "1")], ("products", "p.csv", csv))).Text;
@@ -351,11 +351,11 @@ public sealed class AdminTests(AdminFixture shop) : IClassFixture<AdminFixture>
     }
 }
 
-/// <summary>Jobs P19: the report's sums against orders in every state, on a host of its own.</summary>
+/// <summary>The report's sums against orders in every state, on a host of its own.</summary>
 public sealed class AdminReportTests(AdminFixture shop) : IClassFixture<AdminFixture>
 {
     [Fact]
-    public async Task P19_ReportSumsMatchTheOrders()
+    public async Task ReportSumsMatchTheOrders()
     {
         var admin = shop.Admin;
         var (_, a) = await shop.OrderAsync("teekanne", 0, 2, "a@example.org");   // 2 × 24,90 + 4,90 = 54,70

@@ -1,4 +1,4 @@
-// Payments with Stripe and PayPal (job P8) through the routes the host stand-in serves, against the payments
+// Payments with Stripe and PayPal through the routes the host stand-in serves, against the payments
 // stand-in (stubs/Payments). Only this test code marks a payment paid: it plays the shopper paying on the
 // service's page (PaySession, Approve) and the service sending its signed webhook.
 using System.Net;

@@ -1,4 +1,4 @@
-// The storefront jobs (P1-P7, P9-P11, P26, P27) through the routes as the host stand-in serves them, on data entered
+// The storefront jobs through the routes as the host stand-in serves them, on data entered
 // through the admin pages within each test.
 using System.Diagnostics;
 using System.Net;

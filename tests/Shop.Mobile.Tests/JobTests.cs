@@ -6,13 +6,13 @@ using Xunit;
 
 namespace Shop.Mobile.Tests
 {
-    /// <summary>One test per job of the mobile app (A1-A6), through App and its pages.</summary>
+    /// <summary>One test per job of the mobile app, through App and its pages.</summary>
     public class JobTests
     {
         readonly Phone phone = new Phone();
 
         [Fact]
-        public void A1_CatalogueShowsGeneralWiringThenFlexWiringWithPrices()
+        public void CatalogueShowsGeneralWiringThenFlexWiringWithPrices()
         {
             var general = phone.Rows<BrilaRiaViewModel>(phone.Shell.Detail);
             Assert.Equal(new[] { 101, 102, 103 }, general.Select(p => p.ProductId));
@@ -26,7 +26,7 @@ namespace Shop.Mobile.Tests
         }
 
         [Fact]
-        public void A2_PlusAndMinusChangeTheQuantityShownAndInTheBasket()
+        public void PlusAndMinusChangeTheQuantityShownAndInTheBasket()
         {
             string QtyShown(Page page) => phone.Run(() => page.FindByName<ListView>("lstView").TemplatedItems[1].FindByName<Label>("lblQty").Text);
             var catalogue = phone.Shell.Detail;
@@ -51,7 +51,7 @@ namespace Shop.Mobile.Tests
         }
 
         [Fact]
-        public void A3_SignInOpensCheckoutAndSignOutTurnsTheMenuBackToLogin()
+        public void SignInOpensCheckoutAndSignOutTurnsTheMenuBackToLogin()
         {
             var menu = phone.Shell.Flyout;
             Assert.Equal("Login", phone.Text(menu, "lblLogout"));
@@ -67,7 +67,7 @@ namespace Shop.Mobile.Tests
         }
 
         [Fact]
-        public void A4_CheckoutShowsLinesTotalsAndDiscountAndConfirms()
+        public void CheckoutShowsLinesTotalsAndDiscountAndConfirms()
         {
             var catalogue = phone.Shell.Detail;
             phone.Rows<BrilaRiaViewModel>(catalogue);
@@ -93,7 +93,7 @@ namespace Shop.Mobile.Tests
         }
 
         [Fact]
-        public void A5_MyAccountListsCompletedAndPendingOrders()
+        public void MyAccountListsCompletedAndPendingOrders()
         {
             phone.SignIn("amira@example.com", "wire2024");
             phone.Run(() => Application.Current.MainPage.Navigation.PopModalAsync());
@@ -112,7 +112,7 @@ namespace Shop.Mobile.Tests
         }
 
         [Fact]
-        public void A6_SearchBarListsMatchingShopsAndATapAsksToSignIn()
+        public void SearchBarListsMatchingShopsAndATapAsksToSignIn()
         {
             var catalogue = phone.Shell.Detail;
             phone.Rows<BrilaRiaViewModel>(catalogue);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace shop.Web.Tests;
 
-/// <summary>The MVC part's jobs M1-M3 (JOBS.md) over HTTP through the started site, then its session and anti-forgery rules.</summary>
+/// <summary>The MVC part's jobs over HTTP through the started site, then its session and anti-forgery rules.</summary>
 [Collection(SiteCollection.Name)]
 public class MvcTests(SiteFixture site)
 {
@@ -36,7 +36,7 @@ public class MvcTests(SiteFixture site)
     static bool AtHome(Page page) => page.Address.AbsolutePath.Equals("/home", StringComparison.OrdinalIgnoreCase);
 
     [Fact]
-    public async Task M1_admin_signs_in_and_out_and_a_wrong_password_is_refused()
+    public async Task admin_signs_in_and_out_and_a_wrong_password_is_refused()
     {
         var b = await SignedIn();
         var after = await b.Get("My/AfterLogin");
@@ -56,7 +56,7 @@ public class MvcTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task M2_admins_are_listed_created_edited_and_deleted()
+    public async Task admins_are_listed_created_edited_and_deleted()
     {
         var b = await SignedIn();
         var name = NewName();
@@ -79,7 +79,7 @@ public class MvcTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task M3_products_are_listed_created_edited_deleted_and_a_picture_uploaded()
+    public async Task products_are_listed_created_edited_deleted_and_a_picture_uploaded()
     {
         var b = await SignedIn();
         var name = NewName();

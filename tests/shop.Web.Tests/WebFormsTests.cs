@@ -3,7 +3,7 @@ using Xunit;
 
 namespace shop.Web.Tests;
 
-/// <summary>The WebForms shop's jobs W1-W14 (JOBS.md), each through its pages over HTTP, then the rules they check.</summary>
+/// <summary>The WebForms shop's jobs, each through its pages over HTTP, then the rules they check.</summary>
 [Collection(SiteCollection.Name)]
 public class WebFormsTests(SiteFixture site)
 {
@@ -68,7 +68,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W1_home_lists_categories_and_signs_in()
+    public async Task home_lists_categories_and_signs_in()
     {
         var b = site.NewBrowser();
         var home = await b.Get("default.aspx");
@@ -83,7 +83,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W2_product_lists_by_class_hot_new_news_and_promotions()
+    public async Task product_lists_by_class_hot_new_news_and_promotions()
     {
         var b = site.NewBrowser();
         var cls = await b.Get("productClass.aspx?ClassName=" + Uri.EscapeDataString("计算机"));
@@ -105,7 +105,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W3_search_by_name_and_price_range_from_the_search_box()
+    public async Task search_by_name_and_price_range_from_the_search_box()
     {
         var b = site.NewBrowser();
         var home = await b.Get("default.aspx");
@@ -126,7 +126,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W4_product_detail_counts_clicks_and_takes_reviews()
+    public async Task product_detail_counts_clicks_and_takes_reviews()
     {
         var b = site.NewBrowser();
         var first = await b.Get("productDetail.aspx?ProductId=2");
@@ -141,7 +141,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W5_news_detail()
+    public async Task news_detail()
     {
         var page = await site.NewBrowser().Get("newsDetail.aspx?NewsId=1");
         Assert.Contains("本店开业", page.Html);
@@ -149,7 +149,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W6_register_then_sign_in()
+    public async Task register_then_sign_in()
     {
         var b = site.NewBrowser();
         var name = NewName();
@@ -160,7 +160,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W7_cart_adds_changes_quantity_and_removes()
+    public async Task cart_adds_changes_quantity_and_removes()
     {
         var b = site.NewBrowser();
         await b.Get("pubCart.aspx?ProductId=1");
@@ -179,7 +179,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W8_checkout_saves_the_order_and_its_lines()
+    public async Task checkout_saves_the_order_and_its_lines()
     {
         var b = await NewUser();
         await b.Get("pubCart.aspx?ProductId=1");
@@ -193,7 +193,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W9_order_lookup_shows_lines_total_and_status()
+    public async Task order_lookup_shows_lines_total_and_status()
     {
         var b = await NewUser();
         var first = await PlaceOrder(b, "货到付款", 1, 2);
@@ -213,7 +213,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W10_upload_visit_counter_and_test_page()
+    public async Task upload_visit_counter_and_test_page()
     {
         var b = site.NewBrowser();
         var up = await b.Get("fileUp.aspx");
@@ -231,7 +231,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W11_admin_sign_in_and_its_guard()
+    public async Task admin_sign_in_and_its_guard()
     {
         var anonymous = site.NewBrowser();
         var sent = await anonymous.Get("admin/stock.aspx");
@@ -244,7 +244,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W12_admin_sees_order_opens_lines_and_marks_it_processed()
+    public async Task admin_sees_order_opens_lines_and_marks_it_processed()
     {
         var order = await PlaceOrder(await NewUser(), "货到付款", 1, 4);
         var admin = await Admin();
@@ -265,7 +265,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W13_admin_edits_stock_lists_empty_stock_and_deletes_a_product()
+    public async Task admin_edits_stock_lists_empty_stock_and_deletes_a_product()
     {
         var admin = await Admin();
         var edit = await admin.Get("admin/productEdit.aspx?ProductId=3");
@@ -285,7 +285,7 @@ public class WebFormsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task W14_admin_deletes_news_and_reviews_and_sees_users()
+    public async Task admin_deletes_news_and_reviews_and_sees_users()
     {
         var admin = await Admin();
         Assert.Contains("数据删除成功！", (await admin.Get("admin/newsDel.aspx?NewsId=3")).Html);
