@@ -49,7 +49,6 @@ namespace shop
 			fileName=fileName.Replace(" ","");
 			//get the file's extension
 			string filePath=File1.PostedFile.FileName;
-			int Step=filePath.IndexOf(".");  
 			filePath=System.IO.Path.GetExtension(filePath);
 			string ext=filePath.ToLower();
 			if(ext!=".jpg" && ext!=".jpeg" && ext!=".gif" && ext!=".png" && ext!=".bmp")
