@@ -573,7 +573,7 @@ internal static class ShopExport
                     var subject = $"{slug} / {name}";
                     string? error = null;
                     // Variantennamen sind auf 80 Zeichen begrenzt.
-                    if (name.Length == 0 || name.Length > 80) error = ctx.T("shop.imp.varName");
+                    if (name.Length == 0 || name.Length > ShopVariants.MaxName) error = ctx.T("shop.imp.varName");
                     else if (existing is null && !(dryRun && willExist)) error = ctx.T("shop.imp.varNoProduct");
                     long delta = 0;
                     // A leading "+" is removed before parsing, and negative deltas are allowed. An

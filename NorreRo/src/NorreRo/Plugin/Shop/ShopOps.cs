@@ -209,8 +209,8 @@ internal static class ShopOps
         foreach (var node in arr.OfType<JsonObject>())
         {
             string name = Str(node, "name");
-            if (name.Length == 0 || name.Length > 80)
-                return Answer("failed", $"Ein Variantenname fehlt oder ist länger als {80} Zeichen.");
+            if (name.Length == 0 || name.Length > ShopVariants.MaxName)
+                return Answer("failed", $"Ein Variantenname fehlt oder ist länger als {ShopVariants.MaxName} Zeichen.");
             if (wanted.Any(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)))
                 return Answer("failed", $"Die Variante „{name}“ steht doppelt in der Liste.");
 
