@@ -41,6 +41,6 @@ internal static class ShopSearchFields
     {
         "title" => [Sku],
         "all" => [Sku, Summary, Description, Tags],
-        _ => [Sku, Summary, Tags, Category, Brand]
+        _ => Parse(Default)
     };
 }
