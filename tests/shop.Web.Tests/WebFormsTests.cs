@@ -210,6 +210,10 @@ public class WebFormsTests(SiteFixture site)
         Assert.Contains("<span id=\"Label2\">已处理</span>", looked.Html); // the first order's own status
         Assert.Contains("红楼梦", looked.Html);
         Assert.NotEqual(first, second);
+
+        var other = await NewUser();
+        var notMine = await other.Click(await other.Get("queryOrder.aspx"), "Button1", F("TextBox1", first));
+        Assert.DoesNotContain("红楼梦", notMine.Html);                 // another user's order number shows nothing
     }
 
     [Fact]

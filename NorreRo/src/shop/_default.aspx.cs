@@ -5,6 +5,7 @@ namespace shop
 	using System.Web; 
 	using System.Web.UI.WebControls; 
 	using System.Web.UI.HtmlControls;
+	using System.Web.Security;
 	using shop.Controls;
 
 	/// <summary>
@@ -99,7 +100,7 @@ namespace shop
 			if(userPass==txtPassWord.Text)
 			{
 				HttpCookie myCookie=new HttpCookie("userCookie");
-				myCookie.Values.Add("userId",userId);
+				myCookie.Values.Add("userId",FormsAuthentication.Encrypt(new FormsAuthenticationTicket(userId,false,30)));
 				myCookie.Values.Add("userName",userName);
 				Response.AppendCookie(myCookie);
 				Response.Redirect("default.aspx",true);

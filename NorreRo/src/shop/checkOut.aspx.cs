@@ -5,6 +5,7 @@ namespace shop
 	using System.Web; 
 	using System.Web.UI.WebControls; 
 	using System.Web.UI.HtmlControls;
+	using System.Web.Security;
 
 	/// <summary>
 	///		checkOut 的摘要说明。
@@ -47,7 +48,7 @@ namespace shop
 				if(Request.Cookies["userCookie"] != null)
 				{
 					HttpCookie myCookie=Request.Cookies["userCookie"];
-					userId=myCookie.Values["userId"];
+					userId=FormsAuthentication.Decrypt(myCookie.Values["userId"]).Name;
 				}
 				else
 				{
@@ -57,7 +58,7 @@ namespace shop
 				showCart();
 				ShowUser();
 				lblUserName.Text=txtLinkMan.Text;
-				this.hiUserId.Value=userId;
+				this.hiUserId.Value=Request.Cookies["userCookie"].Values["userId"];
 			}
 		}
 		//Show Cart's List
@@ -149,10 +150,11 @@ namespace shop
 				if(Label1.Text!="0")
 				{
 					StringFillter myStringFillter=new StringFillter();
+					userId=FormsAuthentication.Decrypt(this.hiUserId.Value).Name;
 					//save Order first
 					string sql="insert into Orders (UserId,LinkMan,Email,Phone,";
 					sql=sql+"PostalCode,Address,ReMark,SongHuoQixian,SongHuoFangShi,";
-					sql=sql+"YiWaiChuLi) values ("+int.Parse(this.hiUserId.Value).ToString()+",'";
+					sql=sql+"YiWaiChuLi) values ("+int.Parse(userId).ToString()+",'";
 					sql=sql+myStringFillter.strFillter(txtLinkMan.Text)+"','";
 					sql=sql+myStringFillter.strFillter(txtEmail.Text)+"','";
 					sql=sql+myStringFillter.strFillter(txtPhone.Text)+"','";
@@ -165,7 +167,7 @@ namespace shop
 					SqlDbCls myorder=new SqlDbCls(sql);
 					myorder.ExecuteSql();
 					//get a OrderId
-					string mySql="select OrderId,UserId from Orders where UserId="+int.Parse(this.hiUserId.Value).ToString()+" order by OrderId desc limit 1";
+					string mySql="select OrderId,UserId from Orders where UserId="+int.Parse(userId).ToString()+" order by OrderId desc limit 1";
 					SqlDbCls myCls=new SqlDbCls(mySql);
 					DataSet myData=new DataSet("My");
 					myData=myCls.SelectSql();

@@ -4,6 +4,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
+using System.Web.Security;
 using System.Data.OleDb;
 
 namespace shop
@@ -34,7 +35,7 @@ namespace shop
 					if(Request.Cookies["userCookie"]!=null)
 					{
 						HttpCookie myCookie = Request.Cookies["userCookie"];
-						userId = myCookie.Values["userId"];
+						userId = FormsAuthentication.Decrypt(myCookie.Values["userId"]).Name;
 
 						string strSql = "Select OrderId,UserId,result from Orders where userId=" +int.Parse(userId) + " order by OrderId desc";
 						SqlDbCls mySqlDbCls = new SqlDbCls(strSql);
@@ -48,7 +49,7 @@ namespace shop
 
 					if(Request["OrderId"]!= null)
 					{
-						DataGrid1.DataSource = ShowOrderDetail(Request["OrderId"]);
+						DataGrid1.DataSource = ShowOrderDetail(ds.Tables["My"].Select("OrderId=" + int.Parse(Request["OrderId"]))[0][0].ToString());
 						DataGrid1.DataBind();
 			
 						orderResult = ds.Tables["My"].Select("OrderId=" + int.Parse(Request["OrderId"]))[0][2].ToString();

@@ -4,6 +4,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
+using System.Web.Security;
 
 
 namespace shop
@@ -65,7 +66,7 @@ namespace shop
 			{
 				Label1.Text ="成功！";
 				HttpCookie c = new HttpCookie("userCookie");
-				c.Values.Add("userId",userId);
+				c.Values.Add("userId",FormsAuthentication.Encrypt(new FormsAuthenticationTicket(userId,false,30)));
 				c.Values.Add("userName",txtName.Text);
 				Response.AppendCookie(c);
 				if(Request["tag"]=="yes")
