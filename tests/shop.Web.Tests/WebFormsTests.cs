@@ -383,6 +383,13 @@ public class WebFormsTests(SiteFixture site)
         var sent = await b.Get("admin/newsDel.aspx?NewsId=2");
         Assert.Contains("admin/login.aspx", sent.Address.ToString());
         Assert.Contains("相机八折促销", (await b.Get("default.aspx")).Html);
+
+        int Stock(Page p) => int.Parse(Regex.Match(p.Html, @"库存：(\d+)").Groups[1].Value);
+        var before = Stock(await b.Get("productDetail.aspx?ProductId=2"));
+        var edit = await (await Admin()).Get("admin/productEdit.aspx?ProductId=2");
+        var posted = await b.Click(edit, "Button1", F(FieldName(edit, "txtStock"), "7")); // the save, without a session
+        Assert.Contains("admin/login.aspx", posted.Address.ToString());
+        Assert.Equal(before, Stock(await b.Get("productDetail.aspx?ProductId=2")));
     }
 
     [Fact]

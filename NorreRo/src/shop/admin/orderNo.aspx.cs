@@ -33,17 +33,17 @@ namespace shop.admin
 		string mySql;
 		private void Page_Load(object sender, System.EventArgs e)
 		{
+			try
+			{
+				if (Session["admin"].ToString()!="hjkl258") //"hjkl258"为成功登陆标志
+					Response.Redirect("login.aspx",true);
+			}
+			catch (Exception ex)
+			{
+				Response.Redirect("login.aspx?"+ex.Message.ToString(),true);
+			}
 			if(!IsPostBack)
 			{
-				try
-				{
-					if (Session["admin"].ToString()!="hjkl258") //"hjkl258"为成功登陆标志
-						Response.Redirect("login.aspx",true);
-				}
-				catch (Exception ex)
-				{
-					Response.Redirect("login.aspx?"+ex.Message.ToString(),true);
-				}
 				curPage=int.Parse(pageNow.Text);
 				lei.Text=Request["lei"].ToString();
 				if(lei.Text=="yes")

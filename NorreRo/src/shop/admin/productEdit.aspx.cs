@@ -29,17 +29,17 @@ namespace shop.admin
 
 		private void Page_Load(object sender, System.EventArgs e)
 		{
+			try
+			{
+				if (Session["admin"].ToString()!="hjkl258") //"hjkl258"为成功登陆标志
+					Response.Redirect("login.aspx",true);
+			}
+			catch (Exception ex)
+			{
+				Response.Redirect("login.aspx?"+ex.Message.ToString(),true);
+			}
 			if(!IsPostBack)
 			{
-				try
-				{
-					if (Session["admin"].ToString()!="hjkl258") //"hjkl258"为成功登陆标志
-						Response.Redirect("login.aspx",true);
-				}
-				catch (Exception ex)
-				{
-					Response.Redirect("login.aspx?"+ex.Message.ToString(),true);
-				}
 				string myTable="select * from product where productId="+int.Parse(Request["ProductId"].ToString());
 				SqlDbCls myProduct=new SqlDbCls(myTable);
 				DataList1.DataSource=myProduct.SelectFromDb();

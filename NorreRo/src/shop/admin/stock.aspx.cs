@@ -36,17 +36,17 @@ namespace shop.admin
 		protected System.Web.UI.WebControls.Label Label1;
 		private void Page_Load(object sender, System.EventArgs e)
 		{
+			try
+			{
+				if (Session["admin"].ToString()!="hjkl258") //"hjkl258"为成功登陆标志
+					Response.Redirect("login.aspx",true);
+			}
+			catch (Exception ex)
+			{
+				Response.Redirect("login.aspx?"+ex.Message.ToString(),true);
+			}
 			if(!IsPostBack)
 			{
-				try
-				{
-					if (Session["admin"].ToString()!="hjkl258") //"hjkl258"为成功登陆标志
-						Response.Redirect("login.aspx",true);
-				}
-				catch (Exception ex)
-				{
-					Response.Redirect("login.aspx?"+ex.Message.ToString(),true);
-				}
 				curPage=int.Parse(pageNow.Text);
 				if(Request["lei"]!=null)
 					lei.Text=Request["lei"].ToString();
