@@ -224,6 +224,7 @@ public class WebFormsTests(SiteFixture site)
         var uploaded = await b.PostMultipart(up, "Button1", "File1", "photo.gif", "GIF89a"u8.ToArray());
         Assert.Contains("文件上传成功！", uploaded.Html);
         Assert.Contains("文件类型不允许！", (await b.PostMultipart(up, "Button1", "File1", "notes.txt", "notes"u8.ToArray())).Html);
+        Assert.Contains("文件类型不允许！", (await b.Click(up, "Button1")).Html); // posted without a file
 
         int Visits(Page p) => int.Parse(Regex.Match(p.Html, @"访问次数：<span id=""xmlCount1_Label1"">(\d+)").Groups[1].Value);
         var before = Visits(await b.Get("default.aspx"));

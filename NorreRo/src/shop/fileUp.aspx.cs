@@ -48,7 +48,7 @@ namespace shop
 			fileName=fileName.Replace(":","");
 			fileName=fileName.Replace(" ","");
 			//get the file's extension
-			string filePath=File1.PostedFile.FileName;
+			string filePath=File1.PostedFile==null?"":File1.PostedFile.FileName;
 			filePath=System.IO.Path.GetExtension(filePath);
 			string ext=filePath.ToLower();
 			if(ext!=".jpg" && ext!=".jpeg" && ext!=".gif" && ext!=".png" && ext!=".bmp")
