@@ -462,8 +462,9 @@ internal static class PayPalPayments
 
     /// <summary>
     /// Counts each PayPal refund once. "refund:" plus the refund id goes into the same table as
-    /// webhook event ids, and only the call whose record succeeds applies the amount. An empty
-    /// refund id counts nothing.
+    /// webhook event ids, and only the call whose record succeeds applies the amount. When applying
+    /// fails the record is removed again, so that a retry books the refund. An empty refund id
+    /// counts nothing.
     /// </summary>
     private static async Task CountRefundAsync(
         IPluginContext ctx, ShopStore store, Order order, string refundId, long cents, string actor,
@@ -471,7 +472,15 @@ internal static class PayPalPayments
     {
         if (refundId.Length == 0 ||
             !await store.TryRecordWebhookAsync("refund:" + refundId, "paypal", ct)) return;
-        await ShopOrders.ApplyRefundAsync(ctx, order.Id, cents, actor, text, restock, ct, isIncrease: true);
+        try
+        {
+            await ShopOrders.ApplyRefundAsync(ctx, order.Id, cents, actor, text, restock, ct, isIncrease: true);
+        }
+        catch
+        {
+            await store.ForgetWebhookAsync("refund:" + refundId, CancellationToken.None);
+            throw;
+        }
     }
 
     // Money back through PayPal.

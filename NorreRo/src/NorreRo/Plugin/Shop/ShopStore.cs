@@ -1795,6 +1795,12 @@ sealed class ShopStore
         }
     }
 
+    /// <summary>
+    /// Removes a recorded webhook id again, for a record whose handling then failed.
+    /// </summary>
+    public Task<int> ForgetWebhookAsync(string eventId, CancellationToken ct = default) =>
+        T("webhook_events").DeleteWhereAsync(DataQuery.Everything.Eq("event_id", eventId), ct);
+
     // ------------------------------------------------------ addresses
 
     public sealed record SavedAddress(long Id, long MemberId, string Label, Address Address, bool IsDefault);
