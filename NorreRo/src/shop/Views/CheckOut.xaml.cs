@@ -13,8 +13,8 @@ namespace Shop.Views
         public CheckOut()
         {
             InitializeComponent();
-            // Any exception during setup is swallowed, so the labels after the failing step stay
-            // blank.
+            // Any exception during setup is shown in an alert; the labels after the failing step
+            // stay blank.
             try
             {
                 List<CheckOutViewModel> lstCheckOutViewModel = new List<CheckOutViewModel>();
@@ -68,8 +68,9 @@ namespace Shop.Views
                 };
                 lblProceed.GestureRecognizers.Add(tapGestureRecognizer);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DisplayAlert("Error", ex.Message, "OK");
             }
         }
 
