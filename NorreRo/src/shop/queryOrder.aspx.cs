@@ -49,10 +49,11 @@ namespace shop
 
 					if(Request["OrderId"]!= null)
 					{
-						DataGrid1.DataSource = ShowOrderDetail(ds.Tables["My"].Select("OrderId=" + int.Parse(Request["OrderId"]))[0][0].ToString());
+						DataRow myOrder = ds.Tables["My"].Select("OrderId=" + int.Parse(Request["OrderId"]))[0];
+						DataGrid1.DataSource = ShowOrderDetail(myOrder[0].ToString());
 						DataGrid1.DataBind();
 			
-						orderResult = ds.Tables["My"].Select("OrderId=" + int.Parse(Request["OrderId"]))[0][2].ToString();
+						orderResult = myOrder[2].ToString();
 						Label2.Text = orderResult;
 					}
 					else
